@@ -55,3 +55,9 @@ namespace BepInEx.Bootstrap
         }
     }
 }
+
+namespace BepInEx.Configuration
+{
+    /// <summary>The plugin's settings file; the mod imports the namespace and reads no setting.</summary>
+    public sealed class ConfigFile { }
+}

@@ -314,6 +314,7 @@ namespace UnityEngine
         public Transform root => parentValue == null ? this : parentValue.root;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
+        public bool IsChildOf(Transform other) => this == other || parentValue != null && parentValue.IsChildOf(other);
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -414,7 +415,7 @@ namespace UnityEngine
             if (target is GameObject go)
             {
                 foreach (var child in go.transform.Children.ToList()) DestroyNow(child.gameObject);
-                foreach (var component in go.Components.ToList()) DestroyNow(component);
+                foreach (var part in go.Components.ToList()) DestroyNow(part);
                 go.transform.parent?.Children.Remove(go.transform);
                 go.destroyed = true;
                 Live.Remove(go);

@@ -384,7 +384,7 @@ public class WearNTear : MonoBehaviour
         if (!blockDrop && TryGetComponent(out Piece piece))
             foreach (var resource in piece.m_resources.Where(r => r.m_recover && r.m_resItem))
                 ItemDrop.DropItem(resource.m_resItem.m_itemData, resource.m_amount, transform.position, Quaternion.identity);
-        if (view) view.Destroy(); else Object.Destroy(gameObject);
+        if (view) view.Destroy(); else UnityEngine.Object.Destroy(gameObject);
     }
 }
 

@@ -657,13 +657,13 @@ public class ZNetScene : MonoBehaviour
     {
         var view = go.GetComponent<ZNetView>();
         if (view && view.GetZDO() != null && view.IsOwner()) ZDOMan.instance.DestroyZDO(view.GetZDO());
-        else Object.Destroy(go);
+        else UnityEngine.Object.Destroy(go);
     }
 
     internal void DestroyInstance(ZDOID id)
     {
         if (!instances.Remove(id, out var view) || !view) return;
-        Object.Destroy(view.gameObject);
+        UnityEngine.Object.Destroy(view.gameObject);
     }
 }
 
