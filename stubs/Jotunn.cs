@@ -73,8 +73,11 @@ namespace Jotunn.Entities
         public PieceConfig Config { get; }
         /// <summary>Clones the base prefab into a new prefab named <paramref name="name"/> and applies the config.</summary>
         public CustomPiece(string name, string basePrefab, PieceConfig config)
+            : this(PrefabManager.Instance.CreateClonedPrefab(name, basePrefab), false, config) { }
+        /// <summary>Makes a piece of a prefab the mod built itself.</summary>
+        public CustomPiece(GameObject prefab, bool fixReference, PieceConfig config)
         {
-            PiecePrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefab);
+            PiecePrefab = prefab;
             Piece = PiecePrefab.GetComponent<Piece>() ?? PiecePrefab.AddComponent<Piece>();
             Config = config;
             Piece.m_name = config.Name;
