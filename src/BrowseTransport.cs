@@ -187,10 +187,10 @@ internal sealed class BrowseSession
 
 	internal bool TrySource(Inventory inventory, out ZDOID id) => sources.TryGetValue(inventory, out id);
 
-	internal void Find(ItemDrop.ItemData item, Func<ItemDrop.ItemData, bool> filter)
+	internal void Find(Inventory source, ItemDrop.ItemData item, Func<ItemDrop.ItemData, bool> filter)
 	{
 		foreach (var pair in sources)
-			if (pair.Key.GetAllItems().Any(current => current.m_dropPrefab == item.m_dropPrefab && filter(current)))
+			if (pair.Key == source && pair.Key.GetAllItems().Any(current => current.m_dropPrefab == item.m_dropPrefab && filter(current)))
 			{
 				// Only the first snapshot chest holding a match is queued.
 				queuedPrefab = Utils.GetPrefabName(item.m_dropPrefab);

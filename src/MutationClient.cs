@@ -185,7 +185,7 @@ namespace RuneStorage
             inv.Load(new ZPackage(bytes)); return inv.GetItemAt(0, 0);
         }
 
-        internal static IEnumerable<(ZDOID Target, string Id)> SnapshotOperations(ZDOID desk)
+        internal static IEnumerable<(ZDOID Chest, string Id)> SnapshotOperations(ZDOID desk)
         {
             if (!Sync()) { yield break; }
             foreach (var intent in pending.Concat(confirmed))
@@ -403,7 +403,7 @@ namespace RuneStorage
             var payment = new List<(ItemDrop.ItemData Item, int Quantity)>();
             foreach (var requirement in RuneLectern.Settings[browse.Tier - 1])
             {
-                var remaining = requirement.Quantity;
+                var remaining = requirement.Amount;
                 foreach (var item in Pack.GetAllItems().Where(i => !i.m_equipped && i.m_dropPrefab && Utils.GetPrefabName(i.m_dropPrefab) == requirement.Prefab))
                 {
                     var amount = Math.Min(remaining, item.m_stack);

@@ -377,6 +377,12 @@ namespace UnityEngine
             var scale = lossyScale;
             return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
         }
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            var local = Quaternion.Inverse(rotation) * vector;
+            var scale = lossyScale;
+            return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
+        }
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {

@@ -48,7 +48,7 @@ public class ItemDrop : MonoBehaviour
             public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
-            public float m_food, m_foodStamina, m_foodEitr;
+            public float m_food, m_foodStamina, m_foodEitr, m_foodRegen;
             public Sprite[] m_icons = { new Sprite() };
             public PieceTable m_buildPieces;
             public SharedData Clone() => (SharedData)MemberwiseClone();

@@ -104,6 +104,11 @@ public class ZPackage
         if (length < 0 || length > stream.Length - stream.Position) throw new EndOfStreamException();
         return reader.ReadBytes(length);
     }
+    public byte[] ReadByteArray(int length)
+    {
+        if (length < 0 || length > stream.Length - stream.Position) throw new EndOfStreamException();
+        return reader.ReadBytes(length);
+    }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -638,6 +643,7 @@ public class ZNetScene : MonoBehaviour
     public GameObject FindInstance(ZDOID id) => instances.TryGetValue(id, out var view) && view ? view.gameObject : null;
     public static bool InActiveArea(Vector2i zone, Vector2i area) => Math.Max(Math.Abs(zone.x - area.x), Math.Abs(zone.y - area.y)) <= 2;
     public static bool InActiveArea(Vector3 position, Vector2i area) => InActiveArea(ZoneSystem.GetZone(position), area);
+    public static bool InActiveArea(Vector3 position, Vector3 refPoint) => InActiveArea(ZoneSystem.GetZone(position), ZoneSystem.GetZone(refPoint));
 
     /// <summary>Spawns an object for every ZDO whose prefab is known and that has none yet.</summary>
     public void CreateObjects()
