@@ -95,6 +95,8 @@ namespace RuneStorage {
     private static readonly RarityLookup Lookup;
     internal static readonly Func<int> RarityCount;
     internal static readonly Func<int, string> RarityName;
+    internal static readonly Func<ItemDrop.ItemData, bool> IsCraftingMaterial;
+    internal static readonly Action<GameObject, GameObject, ItemDrop.ItemData, bool> ApplyBackground;
     /// <summary>
     /// Every delegate stays null when the rarity add-on is not loaded. If it is loaded without the
     /// API type, GetType throws and this type fails to initialise.
@@ -105,10 +107,15 @@ namespace RuneStorage {
       Lookup = Bind<RarityLookup>("TryGetRarity");
       RarityCount = Bind<Func<int>>("GetRarityCount");
       RarityName = Bind<Func<int, string>>("GetRarityDisplayNameByIndex");
+      IsCraftingMaterial = Bind<Func<ItemDrop.ItemData, bool>>("IsCraftingMaterial");
+      ApplyBackground = Bind<Action<GameObject, GameObject, ItemDrop.ItemData, bool>>("ApplyBackground");
     }
     private static T Bind<T>(string name) where T : Delegate {
       return EpicApi == null ? null : AccessTools.MethodDelegate<T>(
           AccessTools.Method(EpicApi, name));
+    }
+    internal static bool SameRarity(ItemDrop.ItemData a, ItemDrop.ItemData b) {
+      return Lookup(a, out int first) && Lookup(b, out int second) && first == second;
     }
     internal static bool HasRarity(ItemDrop.ItemData item, int rarity) {
       // False when the lookup fails or the rarity differs.

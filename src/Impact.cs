@@ -9,6 +9,7 @@ internal sealed class PendingMoveView
     internal int StorageDelta;
     internal int Incoming;
     internal Vector2i Destination;
+    internal Vector2i Source;
     internal ZDOID Target;
 }
 

@@ -138,7 +138,7 @@ namespace RuneStorage
             // A new browse session drops the confirmed intents that were kept only for display.
             if (displaySession != browse)
             {
-                confirmed.Clear(); confirmedBeforeRead.Clear(); displaySession = browse; Revision++;
+                confirmed.Clear(); confirmedBeforeRead.Clear(); displaySession = browse; SortStatus = null; Revision++;
             }
             var key = Key;
             player.m_customData.TryGetValue(key, out var record);
@@ -234,7 +234,7 @@ namespace RuneStorage
                 var incoming = granted || intent.Kind != 2 ? 0 : intent.DeliverRemaining
                     ? intent.Payment.Sum(x => x.Quantity) : intent.Quantity;
                 if (storageDelta != 0 || incoming != 0 || (!granted && !intent.DeliverRemaining && loaded.Contains(intent.Target)))
-                { views.Add(new PendingMoveView { Item = intent.Preview, Target = intent.Target, Destination = intent.Destination, Incoming = incoming, StorageDelta = storageDelta }); }
+                { views.Add(new PendingMoveView { Item = intent.Preview, Target = intent.Target, Destination = intent.Destination, Source = intent.Source, Incoming = incoming, StorageDelta = storageDelta }); }
             }
             return views;
         }
@@ -395,6 +395,16 @@ namespace RuneStorage
             if (quantity == remaining) { Tell("No available items or backpack space."); }
         }
 
+        /// <summary>The text of the sort in flight or of its answer; null when there is none.</summary>
+        internal static string SortStatus { get; private set; }
+
+        internal static void SortChests(RuneLectern desk)
+        {
+            // A sort targets the lectern itself with no item, amount or slot.
+            if (StartAllowed() && Begin(desk, desk.ObjectId, MutationServer.SortKind, 0, AnySlot, 0, null, AnySlot,
+                new List<(ItemDrop.ItemData Item, int Quantity)>())) { SortStatus = "Sorting chests..."; }
+        }
+
         internal static void Upgrade(RuneLectern desk, BrowseSession browse)
         {
             // Upgrades need an empty queue and a tier from 1 to 3. Settings is indexed by tier
@@ -553,6 +563,7 @@ namespace RuneStorage
                     {
                         if (!results.TryGetValue(intent.Id, out var reply)) { continue; }
                         intent.Granted = reply.Result == 1; settled.Add(intent);
+                        if (intent.Kind == MutationServer.SortKind) { SortStatus = reply.Message.Length > 0 ? reply.Message : null; }
                         if (!intent.Granted && reply.Message.Length > 0) { errors.Add(reply.Message); }
                         // After a reply the intent only waits for delivery and is never sent
                         // again.

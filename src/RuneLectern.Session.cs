@@ -157,6 +157,16 @@ namespace RuneStorage
     internal bool CanAccessInventory(Inventory inventory) => NetworkAvailable &&
       RuneNetwork.Chests(this).Any(chest => Accessible(chest) && chest.Chest.GetInventory() == inventory);
 
+    /// <summary>Arranges the linked chests this client may use and returns the plan's result.</summary>
+    internal string SortChests()
+    {
+      var plan = ChestArrangementPlan.Create(transform.position, NetworkAvailable
+        ? RuneNetwork.Chests(this).Where(Accessible).Select(chest => (chest.View.GetZDO().m_uid, chest.transform.position, chest.Chest.GetInventory()))
+        : Enumerable.Empty<(ZDOID, Vector3, Inventory)>());
+      plan.Apply();
+      return plan.Result;
+    }
+
     internal Inventory[] Inventories() => NetworkAvailable
       ? RuneNetwork.Chests(this).Where(Accessible).Select(chest => chest.Chest.GetInventory()).ToArray()
       : Array.Empty<Inventory>();
