@@ -81,6 +81,7 @@ public static class GameHost
         var drop = prefab.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = name;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+        prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Item"));
         ObjectDB.instance.AddItem(prefab);
         return drop;
     }

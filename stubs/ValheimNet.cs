@@ -110,6 +110,7 @@ public class ZPackage
         return reader.ReadBytes(length);
     }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+    public void ReadPackage(ref ZPackage pkg) => pkg = ReadPackage();
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(reader.ReadInt32(), reader.ReadInt32());
@@ -359,11 +360,12 @@ public class ZDOMan
     {
         int applied = 0, skipped = 0, created = 0;
         ZDO zdo = null;
+        var data = new ZPackage();
         while (true)
         {
             ZDOID id = pkg.ReadZDOID();
             if (id.IsNone()) break;
-            ZPackage data = pkg.ReadPackage();
+            pkg.ReadPackage(ref data);
             zdo = GetZDO(id);
             if (zdo == null) { zdo = new ZDO { m_uid = id }; m_objectsByID[id] = zdo; created++; }
             else if (zdo.IsOwner() && rpc != null) { skipped++; continue; }
