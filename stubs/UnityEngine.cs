@@ -421,8 +421,10 @@ namespace UnityEngine
             if (target is GameObject go)
             {
                 foreach (var child in go.transform.Children.ToList()) DestroyNow(child.gameObject);
-                foreach (var part in go.Components.ToList()) DestroyNow(part);
+                foreach (var part in go.Components.Where(c => !(c is Transform)).ToList()) DestroyNow(part);
                 go.transform.parent?.Children.Remove(go.transform);
+                go.transform.destroyed = true;
+                Live.Remove(go.transform);
                 go.destroyed = true;
                 Live.Remove(go);
                 return;

@@ -202,8 +202,10 @@ public class InventoryGui : MonoBehaviour
             return (RectTransform)page.transform;
         }
         var prefab = InventoryElement.CreatePrefab();
-        prefab.transform.SetParent(transform, false);
-        prefab.SetActive(false);
+        var holder = new GameObject("Prefabs", typeof(RectTransform));
+        holder.transform.SetParent(transform, false);
+        holder.SetActive(false);
+        prefab.transform.SetParent(holder.transform, false);
         m_playerGrid = Page("Player").gameObject.AddComponent<InventoryGrid>();
         m_container = Page("Container");
         m_containerGrid = m_container.gameObject.AddComponent<InventoryGrid>();

@@ -74,7 +74,7 @@ public class Player : Humanoid
         ZNetView.m_forceDisableInit = true;
         try { m_placementGhost = piece ? Instantiate(piece.gameObject) : null; }
         finally { ZNetView.m_forceDisableInit = false; }
-        if (m_placementGhost) m_placementGhost.name = piece.name;
+        if (m_placementGhost) m_placementGhost.name = piece.gameObject.name;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -130,7 +130,6 @@ public class Player : Humanoid
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
         var placed = Instantiate(piece.gameObject, pos, rot);
-        placed.name = piece.name;
         placed.GetComponent<Piece>().SetCreator(GetPlayerID());
         foreach (var listener in placed.GetComponentsInChildren<MonoBehaviour>().OfType<IPlaced>()) listener.OnPlaced();
         return true;

@@ -35,6 +35,6 @@ internal static class Host
         var before = Object.FindObjectsOfType<Piece>();
         player.PlacePiece(piece, position, Quaternion.identity, true);
         FrameLoop.Step();
-        return System.Array.Find(Object.FindObjectsOfType<Piece>(), p => System.Array.IndexOf(before, p) < 0 && p.name.StartsWith(prefab))?.gameObject;
+        return System.Array.Find(Object.FindObjectsOfType<Piece>(), p => System.Array.IndexOf(before, p) < 0 && p.gameObject.name.StartsWith(prefab))?.gameObject;
     }
 }
