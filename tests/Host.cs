@@ -25,16 +25,30 @@ internal static class Host
         return GameHost.Enter(Vector3.zero);
     }
 
-    internal static GameObject Place(string prefab, Vector3 position) =>
-        Place(Player.m_localPlayer, prefab, position);
-
-    /// <summary>Places a piece through the game's placement, returning the new object.</summary>
-    internal static GameObject Place(Player player, string prefab, Vector3 position)
+    /// <summary>Builds a piece as a player does with the Hammer: aim, ghost, place. Null when refused.</summary>
+    internal static GameObject Build(string prefab, Vector3 aim, Vector3? normal = null)
     {
+        var player = Player.m_localPlayer;
         var piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
         var before = Object.FindObjectsOfType<Piece>();
-        player.PlacePiece(piece, position, Quaternion.identity, true);
+        player.m_lookPoint = aim;
+        player.m_lookNormal = normal ?? Vector3.up;
+        player.SetupPlacementGhost(piece);
+        player.UpdatePlacementGhost(false);
+        var placed = player.TryPlacePiece(piece);
+        player.SetupPlacementGhost(null);
         FrameLoop.Step();
-        return System.Array.Find(Object.FindObjectsOfType<Piece>(), p => System.Array.IndexOf(before, p) < 0 && p.gameObject.name.StartsWith(prefab))?.gameObject;
+        return placed ? System.Array.Find(Object.FindObjectsOfType<Piece>(), p => System.Array.IndexOf(before, p) < 0)?.gameObject : null;
+    }
+
+    /// <summary>A tier-1 crystal built on the front face of a chest.</summary>
+    internal static GameObject Crystal(GameObject chest, int tier = 1) =>
+        Build("RuneStorage_Crystal" + tier, chest.transform.position + new Vector3(0, .4f, .4f), Vector3.forward);
+
+    internal static ItemDrop.ItemData Item(string prefab, int stack)
+    {
+        var item = ZNetScene.instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = stack;
+        return item;
     }
 }
