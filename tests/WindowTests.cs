@@ -1,0 +1,78 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class WindowTests
+{
+    [Fact]
+    public void WindowListsTheLinkedChest()
+    {
+        var (lectern, _) = Window.Linked(("Bronze", 12), ("Iron", 5), ("Wood", 40));
+        var window = Window.Open(lectern);
+        Assert.Equal("Tier 1     Slots 3 / 10", window.Heading);
+        Assert.Equal(new[] { "Bronze x12", "Iron x5", "Wood x40" }, window.Rows.OrderBy(r => r));
+    }
+
+    [Fact]
+    public void CtrlClickTakesAStackIntoTheBackpack()
+    {
+        var (lectern, chest) = Window.Linked(("Iron", 5), ("Wood", 40));
+        var window = Window.Open(lectern);
+        Input.Hold(KeyCode.LeftControl, true);
+        try { window.Click("Iron"); } finally { Input.Hold(KeyCode.LeftControl, false); }
+        Assert.Equal(5, Player.m_localPlayer.GetInventory().CountItems("Iron"));
+        Assert.Equal(0, chest.GetInventory().CountItems("Iron"));
+        Assert.Equal(new[] { "Wood x40" }, window.Rows);
+    }
+
+    [Fact]
+    public void DraggedBackpackStackIsDeposited()
+    {
+        var (lectern, chest) = Window.Linked(("Wood", 40));
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Stone", 7));
+        var window = Window.Open(lectern);
+        InventoryGui.instance.m_playerGrid.Click(backpack.GetItemAt(0, 0).m_gridPos, InventoryGrid.Modifier.Select);
+        window.Click(5);
+        Assert.Equal(7, chest.GetInventory().CountItems("Stone"));
+        Assert.Equal(0, backpack.CountItems("Stone"));
+    }
+
+    [Fact]
+    public void SearchNarrowsTheRows()
+    {
+        var (lectern, _) = Window.Linked(("Iron", 5), ("Wood", 40), ("Bronze", 3));
+        var window = Window.Open(lectern);
+        window.Search.text = "iron";
+        Assert.Equal(new[] { "Iron x5" }, window.Rows);
+        window.Search.text = "zzz";
+        Assert.Empty(window.Rows);
+    }
+
+    [Fact]
+    public void UpgradeTakesTheListedMaterialsAndRaisesTheTier()
+    {
+        var (lectern, _) = Window.Linked(("Wood", 1));
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Iron", 4));
+        backpack.AddItem(Host.Item("ShardBonemass_TW", 2));
+        var window = Window.Open(lectern);
+        window.Press("");
+        Assert.Equal(2, lectern.Tier);
+        Assert.Equal(0, backpack.CountItems("Iron") + backpack.CountItems("ShardBonemass_TW"));
+    }
+
+    [Fact]
+    public void SortMergesSplitStacksAcrossChests()
+    {
+        var (lectern, chest) = Window.Linked(("Wood", 20));
+        var second = Host.Build("piece_chest_wood", new Vector3(-2, 0, 2));
+        Host.Crystal(second);
+        second.GetComponent<Container>().GetInventory().AddItem(Host.Item("Wood", 15));
+        var window = Window.Open(lectern);
+        window.Press("Sort");
+        var stacks = chest.GetInventory().GetAllItems().Concat(second.GetComponent<Container>().GetInventory().GetAllItems()).ToList();
+        Assert.Equal(new[] { 35 }, stacks.Select(s => s.m_stack));
+        Assert.NotEmpty(MessageHud.instance.m_messages);
+    }
+}
