@@ -12,6 +12,8 @@ internal static class Host
         GameHost.Create(server, false, open);
         // Each test is a fresh game process for the mod, so earlier patches are removed first.
         new Harmony("taldetra.valheim.runelectern").UnpatchAll("taldetra.valheim.runelectern");
+        // The Epic Loot stand-in loads first, as BepInEx orders soft dependencies.
+        Chainloader.Load<EpicLoot.EpicLoot>();
         var plugin = Chainloader.Load<LecternPlugin>();
         PrefabManager.RaiseVanillaPrefabsAvailable();
         return plugin;

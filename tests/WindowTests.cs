@@ -76,3 +76,20 @@ public class WindowTests
         Assert.NotEmpty(MessageHud.instance.m_messages);
     }
 }
+
+public class EpicLootTests
+{
+    [Fact]
+    public void RarityFilterNarrowsTheRows()
+    {
+        var (lectern, chest) = Window.Linked(("Wood", 5));
+        var rare = Host.Item("Bronze", 2);
+        rare.m_customData[EpicLoot.API.MagicItemKey] = "1";
+        chest.GetInventory().AddItem(rare);
+        var window = Window.Open(lectern);
+        var rarity = window.Panel.GetComponentsInChildren<UnityEngine.UI.Dropdown>()[1];
+        Assert.Equal("Rare", rarity.options[2].text);
+        rarity.value = 2;
+        Assert.Equal(new[] { "Bronze x2" }, window.Rows);
+    }
+}
