@@ -7,9 +7,9 @@ using UnityEngine;
 /// <summary>Starts the stand-in game and loads the plugin as BepInEx and Jotunn do.</summary>
 internal static class Host
 {
-    internal static LecternPlugin Load(bool server = true, bool open = false)
+    internal static LecternPlugin Load(bool server = true, bool open = false, string world = null)
     {
-        GameHost.Create(server, false, open);
+        GameHost.Create(server, false, open, world ?? "Test" + System.Guid.NewGuid().ToString("N"));
         // Each test is a fresh game process for the mod, so earlier patches are removed first.
         new Harmony("taldetra.valheim.runelectern").UnpatchAll("taldetra.valheim.runelectern");
         // The Epic Loot stand-in loads first, as BepInEx orders soft dependencies.

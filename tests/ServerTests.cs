@@ -1,0 +1,60 @@
+using System.Linq;
+using RuneStorage;
+using UnityEngine;
+using Xunit;
+
+/// <summary>An open server: the window browses snapshots and moves items through MutationServer.</summary>
+public class ServerTests
+{
+    private static (RuneLectern Lectern, Container Chest, Window Window) OpenServer(params (string Item, int Stack)[] items)
+    {
+        Host.Enter(server: true, open: true);
+        Player.m_localPlayer.m_noPlacementCost = true;
+        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
+        Host.Crystal(chest);
+        foreach (var (item, stack) in items) chest.GetComponent<Container>().GetInventory().AddItem(Host.Item(item, stack));
+        var window = Window.Open(lectern);
+        FrameLoop.Run(1f);
+        return (lectern, chest.GetComponent<Container>(), window);
+    }
+
+    [Fact]
+    public void BrowseListsTheChestAndFindMarksIt()
+    {
+        var (_, chest, window) = OpenServer(("Iron", 5), ("Wood", 40));
+        Assert.Equal(new[] { "Iron x5", "Wood x40" }, window.Rows.OrderBy(r => r));
+        window.Press("Find chest");
+        FrameLoop.Run(1f);
+        Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == "Wood chest");
+        Assert.True(chest.GetComponent<WearNTear>().Highlighted);
+    }
+
+    [Fact]
+    public void CtrlClickDepositGoesThroughTheServer()
+    {
+        var (_, chest, window) = OpenServer(("Wood", 40));
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Stone", 7));
+        InventoryGui.instance.m_playerGrid.Click(backpack.GetAllItems()[0].m_gridPos, InventoryGrid.Modifier.Move);
+        FrameLoop.Run(2f);
+        Assert.Equal(7, chest.GetInventory().CountItems("Stone"));
+        Assert.Equal(0, backpack.CountItems("Stone"));
+        Assert.Contains("Stone x7", window.Rows);
+    }
+
+    [Fact]
+    public void SortGoesThroughTheServerAndShowsItsStatus()
+    {
+        var (lectern, chest, window) = OpenServer(("Wood", 20));
+        var second = Host.Build("piece_chest_wood", new Vector3(-2, 0, 2));
+        Host.Crystal(second);
+        second.GetComponent<Container>().GetInventory().AddItem(Host.Item("Wood", 15));
+        FrameLoop.Run(2.5f);
+        window.Press("Sort");
+        Assert.Equal("Sorting chests...", window.Heading);
+        FrameLoop.Run(3f);
+        var stacks = chest.GetInventory().GetAllItems().Concat(second.GetComponent<Container>().GetInventory().GetAllItems());
+        Assert.Equal(new[] { 35 }, stacks.Select(s => s.m_stack));
+    }
+}
