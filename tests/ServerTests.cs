@@ -24,6 +24,7 @@ public class ServerTests
     {
         var (_, chest, window) = OpenServer(("Iron", 5), ("Wood", 40));
         Assert.Equal(new[] { "Iron x5", "Wood x40" }, window.Rows.OrderBy(r => r));
+        window.Click("Iron");
         window.Press("Find chest");
         FrameLoop.Run(1f);
         Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == "Wood chest");
