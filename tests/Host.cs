@@ -20,9 +20,9 @@ internal static class Host
     }
 
     /// <summary>A world where Eikthyr is defeated, with the local player standing at the origin.</summary>
-    internal static Player Enter(bool server = true, bool open = false)
+    internal static Player Enter(bool server = true, bool open = false, string world = null)
     {
-        Load(server, open);
+        Load(server, open, world);
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
         return GameHost.Enter(Vector3.zero);
     }

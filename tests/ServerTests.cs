@@ -59,3 +59,32 @@ public class ServerTests
         Assert.Equal(new[] { 35 }, stacks.Select(s => s.m_stack));
     }
 }
+
+public class JournalTests
+{
+    [Fact]
+    public void AppliedTransferSurvivesAWorldReloadWithItsReceipt()
+    {
+        var world = "Journal" + System.Guid.NewGuid().ToString("N");
+        Host.Enter(server: true, open: true, world: world);
+        Player.m_localPlayer.m_noPlacementCost = true;
+        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
+        Host.Crystal(chest);
+        Window.Open(lectern);
+        FrameLoop.Run(1f);
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Stone", 7));
+        InventoryGui.instance.m_playerGrid.Click(backpack.GetAllItems()[0].m_gridPos, InventoryGrid.Modifier.Move);
+        FrameLoop.Run(2f);
+        ZNet.instance.Save(true, false, false);
+        var worldId = ZNet.instance.GetWorldUID();
+
+        Host.Enter(server: true, open: true, world: world);
+        var reloaded = Object.FindObjectsOfType<Container>().Single();
+        Assert.Equal(7, reloaded.GetInventory().CountItems("Stone"));
+        var ledger = System.IO.Path.Combine(Utils.SaveDataPath, "RuneboundStorage", worldId.ToString());
+        Assert.NotEmpty(System.IO.Directory.GetFiles(ledger, "*.done"));
+        Assert.Empty(System.IO.Directory.GetFiles(ledger, "*.redo"));
+    }
+}
