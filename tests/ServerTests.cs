@@ -88,3 +88,40 @@ public class JournalTests
         Assert.Empty(System.IO.Directory.GetFiles(ledger, "*.redo"));
     }
 }
+
+public class PhysicalAccessTests
+{
+    [Fact]
+    public void ServerAnswersAPeerStandingAtABoundChest()
+    {
+        Host.Enter();
+        Player.m_localPlayer.m_noPlacementCost = true;
+        var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
+        Host.Crystal(chest);
+        var chestId = chest.GetComponent<ZNetView>().GetZDO().m_uid;
+        var (serverEnd, clientEnd) = ZRpc.Pair();
+        const long clientUid = 777;
+        var character = ZDOMan.instance.CreateNewZDO(new Vector3(5, 0, 2), "Player".GetStableHashCode());
+        character.SetOwner(clientUid);
+        character.Set(ZDOVars.s_playerID, 4242L);
+        ZNet.instance.Connect(serverEnd, false, clientUid).m_characterID = character.m_uid;
+        var answered = new System.Collections.Generic.List<(int Token, long Owner)>();
+        clientEnd.Register<ZPackage>("Runebound_PhysicalChestReady", (rpc, p) => answered.Add((p.ReadInt(), p.ReadLong())));
+        void Ask(int token)
+        {
+            var packet = new ZPackage();
+            packet.Write(token);
+            packet.Write(chestId);
+            clientEnd.Invoke("Runebound_PhysicalChest", packet);
+            ZRpc.Pump();
+            FrameLoop.Run(.2f);
+        }
+
+        Ask(5);
+        Assert.Equal(new[] { (5, ZNet.GetUID()) }, answered);
+        character.SetPosition(new Vector3(40, 0, 2));
+        Ask(6);
+        Assert.Single(answered);
+        serverEnd.Close();
+    }
+}
