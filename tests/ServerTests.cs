@@ -125,3 +125,47 @@ public class PhysicalAccessTests
         serverEnd.Close();
     }
 }
+
+public class ServerRuleTests
+{
+    [Fact]
+    public void ChestInUseRefusesTheDepositAndTheStackStaysInTheBackpack()
+    {
+        Host.Enter(server: true, open: true);
+        Player.m_localPlayer.m_noPlacementCost = true;
+        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2)).GetComponent<Container>();
+        Host.Crystal(chest.gameObject);
+        Window.Open(lectern);
+        FrameLoop.Run(1f);
+        chest.SetInUse(true);
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Stone", 7));
+        InventoryGui.instance.m_playerGrid.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Move);
+        FrameLoop.Run(3f);
+        Assert.Equal(0, chest.GetInventory().CountItems("Stone"));
+        Assert.Equal(7, backpack.CountItems("Stone"));
+    }
+
+    [Fact]
+    public void UpgradeThroughTheServerUnlocksHigherTierChests()
+    {
+        Host.Enter(server: true, open: true);
+        Player.m_localPlayer.m_noPlacementCost = true;
+        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var iron = Host.Build("piece_chest", new Vector3(4, 0, 2)).GetComponent<Container>();
+        Host.Crystal(iron.gameObject, 2);
+        iron.GetInventory().AddItem(Host.Item("Bronze", 3));
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Iron", 4));
+        backpack.AddItem(Host.Item("ShardBonemass_TW", 2));
+        var window = Window.Open(lectern);
+        FrameLoop.Run(1f);
+        Assert.Empty(window.Rows);
+        window.Press("");
+        FrameLoop.Run(3f);
+        Assert.Equal(2, lectern.Tier);
+        Assert.Equal(0, backpack.CountItems("Iron"));
+        Assert.Equal(new[] { "Bronze x3" }, window.Rows);
+    }
+}
