@@ -6,7 +6,7 @@ using Xunit;
 /// <summary>An open server: the window browses snapshots and moves items through MutationServer.</summary>
 public class ServerTests
 {
-    private static (RuneLectern Lectern, Container Chest, Window Window) OpenServer(params (string Item, int Stack)[] items)
+    internal static (RuneLectern Lectern, Container Chest, Window Window) OpenServer(params (string Item, int Stack)[] items)
     {
         Host.Enter(server: true, open: true);
         Player.m_localPlayer.m_noPlacementCost = true;
@@ -131,13 +131,7 @@ public class ServerRuleTests
     [Fact]
     public void ChestInUseRefusesTheDepositAndTheStackStaysInTheBackpack()
     {
-        Host.Enter(server: true, open: true);
-        Player.m_localPlayer.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
-        var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2)).GetComponent<Container>();
-        Host.Crystal(chest.gameObject);
-        Window.Open(lectern);
-        FrameLoop.Run(1f);
+        var (_, chest, _) = ServerTests.OpenServer();
         chest.SetInUse(true);
         var backpack = Player.m_localPlayer.GetInventory();
         backpack.AddItem(Host.Item("Stone", 7));
