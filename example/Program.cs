@@ -10,7 +10,7 @@ using TMPro;
 using UnityEngine;
 
 var open = args.FirstOrDefault() == "server";
-GameHost.Create(server: true, dedicated: false, open: open);
+GameHost.Create(server: true, dedicated: false, open: open, world: "Example" + Guid.NewGuid().ToString("N"));
 Chainloader.Load<LecternPlugin>();
 PrefabManager.RaiseVanillaPrefabsAvailable();
 ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
