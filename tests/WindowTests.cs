@@ -50,6 +50,29 @@ public class WindowTests
     }
 
     [Fact]
+    public void PagesTurnByButtonAndWheel()
+    {
+        var (lectern, first) = Window.Linked();
+        var chests = new[] { first }.Concat(Enumerable.Range(1, 7).Select(i =>
+        {
+            var chest = Host.Build("piece_chest_wood", new Vector3(2 + 6 * Mathf.Cos(i * .785f), 0, 6 * Mathf.Sin(i * .785f)));
+            Host.Crystal(chest);
+            return chest.GetComponent<Container>();
+        })).ToList();
+        foreach (var chest in chests)
+            for (var slot = 0; slot < 10; slot++) chest.GetInventory().AddItem(Host.Item("Hammer", 1));
+        var window = Window.Open(lectern);
+        Assert.Equal(72, window.Rows.Length);
+        window.Press(">");
+        Assert.Equal(8, window.Rows.Length);
+        window.Press(">");
+        Assert.Equal(8, window.Rows.Length);
+        window.Panel.GetComponent<UnityEngine.EventSystems.IScrollHandler>()
+            .OnScroll(new UnityEngine.EventSystems.PointerEventData { scrollDelta = new Vector2(0, 1) });
+        Assert.Equal(72, window.Rows.Length);
+    }
+
+    [Fact]
     public void UpgradeTakesTheListedMaterialsAndRaisesTheTier()
     {
         var (lectern, _) = Window.Linked(("Wood", 1));
