@@ -36,6 +36,7 @@ internal sealed class Window
     internal InventoryElement[] Cells => Panel.Cast<Transform>().Select(t => t.GetComponent<InventoryElement>()).Where(e => e).ToArray();
     internal string[] Rows => Cells.Where(c => c.m_tooltip.m_topic.Length > 0)
         .Select(c => c.m_tooltip.m_topic + " x" + (c.m_amount.text.Length > 0 ? c.m_amount.text : "1")).ToArray();
+    internal bool Splitting => InventoryGui.instance.m_splitDialog.gameObject.activeInHierarchy;
     internal InputField Search => Panel.GetComponentInChildren<InputField>();
 
     internal void Click(string topic) => Click(System.Array.FindIndex(Cells, c => c.m_tooltip.m_topic == topic));

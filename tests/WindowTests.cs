@@ -26,6 +26,24 @@ public class WindowTests
     }
 
     [Fact]
+    public void DragAndShiftSplitTakeIntoTheBackpack()
+    {
+        var (lectern, chest) = Window.Linked(("Iron", 5), ("Wood", 40));
+        var window = Window.Open(lectern);
+        var backpack = InventoryGui.instance.m_playerGrid;
+        window.Click("Wood");
+        backpack.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Select);
+        Assert.Equal(40, Player.m_localPlayer.GetInventory().CountItems("Wood"));
+        Input.Hold(KeyCode.LeftShift, true);
+        try { window.Click("Iron"); } finally { Input.Hold(KeyCode.LeftShift, false); }
+        Assert.True(window.Splitting);
+        InventoryGui.instance.OnSplitOk(2);
+        backpack.Click(new Vector2i(1, 0), InventoryGrid.Modifier.Select);
+        Assert.Equal(2, Player.m_localPlayer.GetInventory().CountItems("Iron"));
+        Assert.Equal(3, chest.GetInventory().CountItems("Iron"));
+    }
+
+    [Fact]
     public void DraggedBackpackStackIsDeposited()
     {
         var (lectern, chest) = Window.Linked(("Wood", 40));
