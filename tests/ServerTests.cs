@@ -142,6 +142,29 @@ public class ServerRuleTests
     }
 
     [Fact]
+    public void ChestThatLeftTheNetworkRefusesTheDeposit()
+    {
+        Host.Enter(server: true, open: true);
+        Player.m_localPlayer.m_noPlacementCost = true;
+        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var relay = Host.Build("RuneStorage_Relay", new Vector3(2, 0, 10));
+        var far = Host.Build("piece_chest_wood", new Vector3(2, 0, 20)).GetComponent<Container>();
+        Host.Crystal(far.gameObject);
+        far.GetInventory().AddItem(Host.Item("Wood", 5));
+        var window = Window.Open(lectern);
+        FrameLoop.Run(1f);
+        Assert.Equal(new[] { "Wood x5" }, window.Rows);
+        relay.GetComponent<WearNTear>().Remove();
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item("Wood", 7));
+        InventoryGui.instance.m_playerGrid.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Move);
+        FrameLoop.Run(3f);
+        Assert.Equal(5, far.GetInventory().CountItems("Wood"));
+        Assert.Equal(7, backpack.CountItems("Wood"));
+        Assert.Empty(window.Rows);
+    }
+
+    [Fact]
     public void UpgradeThroughTheServerUnlocksHigherTierChests()
     {
         Host.Enter(server: true, open: true);
