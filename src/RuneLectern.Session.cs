@@ -160,16 +160,17 @@ namespace RuneStorage
     /// <summary>Arranges the linked chests this client may use and returns the plan's result.</summary>
     internal string SortChests()
     {
-      var plan = ChestArrangementPlan.Create(transform.position, NetworkAvailable
-        ? RuneNetwork.Chests(this).Where(Accessible).Select(chest => (chest.View.GetZDO().m_uid, chest.transform.position, chest.Chest.GetInventory()))
-        : Enumerable.Empty<(ZDOID, Vector3, Inventory)>());
+      var plan = ChestArrangementPlan.Create(transform.position, UsableChests()
+        .Select(chest => (chest.View.GetZDO().m_uid, chest.transform.position, chest.Chest.GetInventory())));
       plan.Apply();
       return plan.Result;
     }
 
-    internal Inventory[] Inventories() => NetworkAvailable
-      ? RuneNetwork.Chests(this).Where(Accessible).Select(chest => chest.Chest.GetInventory()).ToArray()
-      : Array.Empty<Inventory>();
+    private IEnumerable<RuneEndpoint> UsableChests() => NetworkAvailable
+      ? RuneNetwork.Chests(this).Where(Accessible)
+      : Enumerable.Empty<RuneEndpoint>();
+
+    internal Inventory[] Inventories() => UsableChests().Select(chest => chest.Chest.GetInventory()).ToArray();
 
   }
 

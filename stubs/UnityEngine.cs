@@ -371,12 +371,7 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
-        public Vector3 InverseTransformPoint(Vector3 point)
-        {
-            var local = Quaternion.Inverse(rotation) * (point - position);
-            var scale = lossyScale;
-            return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
-        }
+        public Vector3 InverseTransformPoint(Vector3 point) => InverseTransformVector(point - position);
         public Vector3 InverseTransformVector(Vector3 vector)
         {
             var local = Quaternion.Inverse(rotation) * vector;

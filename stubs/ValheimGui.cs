@@ -43,10 +43,9 @@ public class Hud : MonoBehaviour
     {
         m_hoverName.text = "";
         if (!player || player.InPlaceMode()) return;
-        var look = player.m_lookPoint;
-        var hit = FindObjectsOfType<Collider>().Where(c => (c.ClosestPoint(look) - look).sqrMagnitude < 0.0001f)
-            .Select(c => c.GetComponentInParent<Hoverable>()).FirstOrDefault(h => h != null);
-        if (hit != null) m_hoverName.text = hit.GetHoverText();
+        var hit = player.LookHit();
+        var hover = hit ? hit.GetComponentInParent<Hoverable>() : null;
+        if (hover != null) m_hoverName.text = hover.GetHoverText();
     }
 }
 

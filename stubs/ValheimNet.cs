@@ -98,12 +98,7 @@ public class ZPackage
     public bool ReadBool() => reader.ReadBoolean();
     public byte ReadByte() => reader.ReadByte();
     public string ReadString() => reader.ReadString();
-    public byte[] ReadByteArray()
-    {
-        var length = reader.ReadInt32();
-        if (length < 0 || length > stream.Length - stream.Position) throw new EndOfStreamException();
-        return reader.ReadBytes(length);
-    }
+    public byte[] ReadByteArray() => ReadByteArray(reader.ReadInt32());
     public byte[] ReadByteArray(int length)
     {
         if (length < 0 || length > stream.Length - stream.Position) throw new EndOfStreamException();

@@ -81,13 +81,19 @@ public class Player : Humanoid
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         point = m_lookPoint; normal = m_lookNormal; heightmap = null; waterSurface = null;
+        var hit = LookHit();
+        piece = hit ? hit.GetComponentInParent<Piece>() : null;
+        return true;
+    }
+
+    /// <summary>The solid collider at the aimed point nearest its centre, the ghost left out.</summary>
+    public Collider LookHit()
+    {
         var look = m_lookPoint;
-        var hit = FindObjectsOfType<Collider>().Where(c => c.enabled && !c.isTrigger &&
+        return FindObjectsOfType<Collider>().Where(c => c.enabled && !c.isTrigger &&
                 (!m_placementGhost || !c.transform.IsChildOf(m_placementGhost.transform)) &&
                 (c.ClosestPoint(look) - look).sqrMagnitude < 0.0001f)
             .OrderBy(c => (c.bounds.center - look).sqrMagnitude).FirstOrDefault();
-        piece = hit ? hit.GetComponentInParent<Piece>() : null;
-        return true;
     }
 
     /// <summary>Moves the ghost to the aimed point and judges whether the piece may stand there.</summary>
