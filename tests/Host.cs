@@ -27,6 +27,13 @@ internal static class Host
         return GameHost.Enter(Vector3.zero);
     }
 
+    /// <summary>A world with a Runekeeper built beside the player, who pays no building costs.</summary>
+    internal static RuneLectern Lectern(bool open = false, string world = null)
+    {
+        Enter(server: true, open: open, world: world).m_noPlacementCost = true;
+        return Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+    }
+
     /// <summary>Builds a piece as a player does with the Hammer: aim, ghost, place. Null when refused.</summary>
     internal static GameObject Build(string prefab, Vector3 aim, Vector3? normal = null)
     {

@@ -69,9 +69,8 @@ public class PlacementTests
     [Fact]
     public void CrystalGhostNamesTheRunestoneTheChestNeeds()
     {
-        var player = Host.Enter();
-        player.m_noPlacementCost = true;
-        Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0));
+        Host.Lectern();
+        var player = Player.m_localPlayer;
         var iron = Host.Build("piece_chest", new Vector3(4, 0, 2));
         player.m_lookPoint = iron.transform.position + new Vector3(0, .4f, .4f);
         player.m_lookNormal = Vector3.forward;
@@ -88,9 +87,8 @@ public class PlacementTests
     [Fact]
     public void RelayGhostDrawsItsLineToTheNearestSignal()
     {
-        var player = Host.Enter();
-        player.m_noPlacementCost = true;
-        Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0));
+        Host.Lectern();
+        var player = Player.m_localPlayer;
         player.m_lookPoint = new Vector3(2, 0, 10);
         player.SetupPlacementGhost(ZNetScene.instance.GetPrefab("RuneStorage_Relay").GetComponent<Piece>());
         player.UpdatePlacementGhost(false);

@@ -8,9 +8,7 @@ public class RuneNetworkTests
     [Fact]
     public void CrystalLinksItsChestAndRelaysBridgeTheGap()
     {
-        var player = Host.Enter();
-        player.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern();
         var near = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         var crystal = Host.Crystal(near);
         Assert.NotNull(crystal);
@@ -35,9 +33,7 @@ public class RuneNetworkTests
     [Fact]
     public void CrystalNeedsAChestOfItsTierAndALecternOfThatTier()
     {
-        var player = Host.Enter();
-        player.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern();
         var wood = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         Assert.Null(Host.Crystal(wood, 2));
         var iron = Host.Build("piece_chest", new Vector3(-2, 0, 2));

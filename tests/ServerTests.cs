@@ -8,9 +8,7 @@ public class ServerTests
 {
     internal static (RuneLectern Lectern, Container Chest, Window Window) OpenServer(params (string Item, int Stack)[] items)
     {
-        Host.Enter(server: true, open: true);
-        Player.m_localPlayer.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern(open: true);
         var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         Host.Crystal(chest);
         foreach (var (item, stack) in items) chest.GetComponent<Container>().GetInventory().AddItem(Host.Item(item, stack));
@@ -66,9 +64,7 @@ public class JournalTests
     public void AppliedTransferSurvivesAWorldReloadWithItsReceipt()
     {
         var world = "Journal" + System.Guid.NewGuid().ToString("N");
-        Host.Enter(server: true, open: true, world: world);
-        Player.m_localPlayer.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern(open: true, world: world);
         var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         Host.Crystal(chest);
         Window.Open(lectern);
@@ -144,9 +140,7 @@ public class ServerRuleTests
     [Fact]
     public void ChestThatLeftTheNetworkRefusesTheDeposit()
     {
-        Host.Enter(server: true, open: true);
-        Player.m_localPlayer.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern(open: true);
         var relay = Host.Build("RuneStorage_Relay", new Vector3(2, 0, 10));
         var far = Host.Build("piece_chest_wood", new Vector3(2, 0, 20)).GetComponent<Container>();
         Host.Crystal(far.gameObject);
@@ -167,9 +161,7 @@ public class ServerRuleTests
     [Fact]
     public void UpgradeThroughTheServerUnlocksHigherTierChests()
     {
-        Host.Enter(server: true, open: true);
-        Player.m_localPlayer.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern(open: true);
         var iron = Host.Build("piece_chest", new Vector3(4, 0, 2)).GetComponent<Container>();
         Host.Crystal(iron.gameObject, 2);
         iron.GetInventory().AddItem(Host.Item("Bronze", 3));

@@ -14,9 +14,7 @@ internal sealed class Window
     /// <summary>A Runekeeper beside the player and a wood chest linked to it, holding the given stacks.</summary>
     internal static (RuneLectern Lectern, Container Chest) Linked(params (string Item, int Stack)[] items)
     {
-        var player = Host.Enter();
-        player.m_noPlacementCost = true;
-        var lectern = Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0)).GetComponent<RuneLectern>();
+        var lectern = Host.Lectern();
         var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         Host.Crystal(chest);
         foreach (var (item, stack) in items) chest.GetComponent<Container>().GetInventory().AddItem(Host.Item(item, stack));
