@@ -33,9 +33,7 @@ public class ServerTests
     public void CtrlClickDepositGoesThroughTheServer()
     {
         var (_, chest, window) = OpenServer(("Wood", 40));
-        var backpack = Player.m_localPlayer.GetInventory();
-        backpack.AddItem(Host.Item("Stone", 7));
-        InventoryGui.instance.m_playerGrid.Click(backpack.GetAllItems()[0].m_gridPos, InventoryGrid.Modifier.Move);
+        var backpack = Window.CtrlDeposit("Stone", 7);
         FrameLoop.Run(2f);
         Assert.Equal(7, chest.GetInventory().CountItems("Stone"));
         Assert.Equal(0, backpack.CountItems("Stone"));
@@ -69,9 +67,7 @@ public class JournalTests
         Host.Crystal(chest);
         Window.Open(lectern);
         FrameLoop.Run(1f);
-        var backpack = Player.m_localPlayer.GetInventory();
-        backpack.AddItem(Host.Item("Stone", 7));
-        InventoryGui.instance.m_playerGrid.Click(backpack.GetAllItems()[0].m_gridPos, InventoryGrid.Modifier.Move);
+        var backpack = Window.CtrlDeposit("Stone", 7);
         FrameLoop.Run(2f);
         ZNet.instance.Save(true, false, false);
         var worldId = ZNet.instance.GetWorldUID();
@@ -129,9 +125,7 @@ public class ServerRuleTests
     {
         var (_, chest, _) = ServerTests.OpenServer();
         chest.SetInUse(true);
-        var backpack = Player.m_localPlayer.GetInventory();
-        backpack.AddItem(Host.Item("Stone", 7));
-        InventoryGui.instance.m_playerGrid.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Move);
+        var backpack = Window.CtrlDeposit("Stone", 7);
         FrameLoop.Run(3f);
         Assert.Equal(0, chest.GetInventory().CountItems("Stone"));
         Assert.Equal(7, backpack.CountItems("Stone"));
@@ -149,9 +143,7 @@ public class ServerRuleTests
         FrameLoop.Run(1f);
         Assert.Equal(new[] { "Wood x5" }, window.Rows);
         relay.GetComponent<WearNTear>().Remove();
-        var backpack = Player.m_localPlayer.GetInventory();
-        backpack.AddItem(Host.Item("Wood", 7));
-        InventoryGui.instance.m_playerGrid.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Move);
+        var backpack = Window.CtrlDeposit("Wood", 7);
         FrameLoop.Run(3f);
         Assert.Equal(5, far.GetInventory().CountItems("Wood"));
         Assert.Equal(7, backpack.CountItems("Wood"));

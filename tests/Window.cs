@@ -30,6 +30,15 @@ internal sealed class Window
         return cell ? new Window(cell.transform.parent) : null;
     }
 
+    /// <summary>Puts a stack in the first backpack slot and Ctrl-clicks it, which deposits it.</summary>
+    internal static Inventory CtrlDeposit(string item, int stack)
+    {
+        var backpack = Player.m_localPlayer.GetInventory();
+        backpack.AddItem(Host.Item(item, stack));
+        InventoryGui.instance.m_playerGrid.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Move);
+        return backpack;
+    }
+
     internal string Heading => Panel.Cast<Transform>().Select(t => t.GetComponent<TMP_Text>()).Where(t => t).ElementAt(1).text;
     internal InventoryElement[] Cells => Panel.Cast<Transform>().Select(t => t.GetComponent<InventoryElement>()).Where(e => e).ToArray();
     internal string[] Rows => Cells.Where(c => c.m_tooltip.m_topic.Length > 0)
