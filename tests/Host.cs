@@ -54,6 +54,17 @@ internal static class Host
     internal static GameObject Crystal(GameObject chest, int tier = 1) =>
         Build("RuneStorage_Crystal" + tier, chest.transform.position + new Vector3(0, .4f, .4f), Vector3.forward);
 
+    /// <summary>A remote client joined to this server, its character standing at a point.</summary>
+    internal static (ZRpc Client, ZDO Character, ZRpc ServerEnd) Peer(Vector3 at, long uid = 777)
+    {
+        var (serverEnd, client) = ZRpc.Pair();
+        var character = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+        character.SetOwner(uid);
+        character.Set(ZDOVars.s_playerID, 4242L);
+        ZNet.instance.Connect(serverEnd, false, uid).m_characterID = character.m_uid;
+        return (client, character, serverEnd);
+    }
+
     internal static ItemDrop.ItemData Item(string prefab, int stack)
     {
         var item = ZNetScene.instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();

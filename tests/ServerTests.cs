@@ -91,12 +91,7 @@ public class PhysicalAccessTests
         var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         Host.Crystal(chest);
         var chestId = chest.GetComponent<ZNetView>().GetZDO().m_uid;
-        var (serverEnd, clientEnd) = ZRpc.Pair();
-        const long clientUid = 777;
-        var character = ZDOMan.instance.CreateNewZDO(new Vector3(5, 0, 2), "Player".GetStableHashCode());
-        character.SetOwner(clientUid);
-        character.Set(ZDOVars.s_playerID, 4242L);
-        ZNet.instance.Connect(serverEnd, false, clientUid).m_characterID = character.m_uid;
+        var (clientEnd, character, serverEnd) = Host.Peer(new Vector3(5, 0, 2));
         var answered = new System.Collections.Generic.List<(int Token, long Owner)>();
         clientEnd.Register<ZPackage>("Runebound_PhysicalChestReady", (rpc, p) => answered.Add((p.ReadInt(), p.ReadLong())));
         void Ask(int token)
@@ -148,6 +143,53 @@ public class ServerRuleTests
         Assert.Equal(5, far.GetInventory().CountItems("Wood"));
         Assert.Equal(7, backpack.CountItems("Wood"));
         Assert.Empty(window.Rows);
+    }
+
+    [Fact]
+    public void ChestOwnerThatNeverYieldsTimesOutTheLease()
+    {
+        var (_, chest, _) = ServerTests.OpenServer();
+        Host.Peer(new Vector3(5, 0, 2));
+        chest.GetComponent<ZNetView>().GetZDO().SetOwner(777);
+        var backpack = Window.CtrlDeposit("Stone", 7);
+        FrameLoop.Run(3f);
+        Assert.Equal(0, backpack.CountItems("Stone"));
+        FrameLoop.Run(6f);
+        Assert.Contains("The chest owner did not yield. Try again.", MessageHud.instance.m_messages);
+        Assert.Equal(0, chest.GetInventory().CountItems("Stone"));
+        Assert.Equal(7, backpack.CountItems("Stone"));
+    }
+
+    [Fact]
+    public void PeerThatFloodsRequestsIsAnsweredOnlyWithinItsBudget()
+    {
+        Host.Enter();
+        var (client, _, _) = Host.Peer(new Vector3(5, 0, 2));
+        var answers = 0;
+        client.Register<ZPackage>(MutationServer.Reply, (rpc, p) => answers++);
+        void Send(int count)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                var request = new ZPackage();
+                request.Write(System.Guid.NewGuid().ToString("N"));
+                request.Write(ZDOID.None);
+                request.Write(ZDOID.None);
+                foreach (var value in new[] { 1, 1, 0, 0, 1, 0 }) request.Write(value);
+                var batch = new ZPackage();
+                batch.Write(1);
+                batch.Write(request.GetArray());
+                client.Invoke(MutationServer.Request, batch);
+            }
+            FrameLoop.Step();
+            FrameLoop.Step();
+        }
+
+        Send(12);
+        Assert.Equal(8, answers);
+        FrameLoop.Run(1f);
+        Send(1);
+        Assert.Equal(9, answers);
     }
 
     [Fact]
