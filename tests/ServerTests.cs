@@ -41,6 +41,22 @@ public class ServerTests
     }
 
     [Fact]
+    public void CtrlClickTakeShowsItsPendingDeliveryOnTheBackpack()
+    {
+        var (_, chest, window) = OpenServer(("Iron", 5));
+        Input.Hold(KeyCode.LeftControl, true);
+        try { window.Click("Iron"); } finally { Input.Hold(KeyCode.LeftControl, false); }
+        string[] Pending() => Object.FindObjectsOfType<TMPro.TMP_Text>()
+            .Where(t => t.transform.parent.name == "Runebound pending delivery" && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
+        Assert.Equal(new[] { "+5" }, Pending());
+        Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("Iron"));
+        FrameLoop.Run(1f);
+        Assert.Empty(Pending());
+        Assert.Equal(5, Player.m_localPlayer.GetInventory().CountItems("Iron"));
+        Assert.Equal(0, chest.GetInventory().CountItems("Iron"));
+    }
+
+    [Fact]
     public void SortGoesThroughTheServerAndShowsItsStatus()
     {
         var (lectern, chest, window) = OpenServer(("Wood", 20));
