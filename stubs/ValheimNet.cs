@@ -338,6 +338,8 @@ public class ZDOMan
         {
             var zdo = new ZDO { m_uid = package.ReadZDOID() };
             zdo.Deserialize(package.ReadPackage());
+            // Owners are not kept across sessions: the server that loads the world holds it.
+            zdo.SetOwnerInternal(ZNet.GetUID());
             m_objectsByID[zdo.m_uid] = zdo;
         }
     }

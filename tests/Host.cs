@@ -7,9 +7,9 @@ using UnityEngine;
 /// <summary>Starts the stand-in game and loads the plugin as BepInEx and Jotunn do.</summary>
 internal static class Host
 {
-    internal static LecternPlugin Load(bool server = true, bool open = false, string world = null)
+    internal static LecternPlugin Load(bool server = true, bool open = false, string world = null, bool dedicated = false)
     {
-        GameHost.Create(server, false, open, world ?? "Test" + System.Guid.NewGuid().ToString("N"));
+        GameHost.Create(server, dedicated, open, world ?? "Test" + System.Guid.NewGuid().ToString("N"));
         // Each test is a fresh game process for the mod, so earlier patches are removed first.
         new Harmony("taldetra.valheim.runelectern").UnpatchAll("taldetra.valheim.runelectern");
         // The Epic Loot stand-in loads first, as BepInEx orders soft dependencies.
@@ -20,9 +20,9 @@ internal static class Host
     }
 
     /// <summary>A world where Eikthyr is defeated, with the local player standing at the origin.</summary>
-    internal static Player Enter(bool server = true, bool open = false, string world = null)
+    internal static Player Enter(bool server = true, bool open = false, string world = null, bool dedicated = false)
     {
-        Load(server, open, world);
+        Load(server, open, world, dedicated);
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
         return GameHost.Enter(Vector3.zero);
     }

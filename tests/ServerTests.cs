@@ -95,6 +95,44 @@ public class JournalTests
         Assert.NotEmpty(System.IO.Directory.GetFiles(ledger, "*.done"));
         Assert.Empty(System.IO.Directory.GetFiles(ledger, "*.redo"));
     }
+
+    [Fact]
+    public void DedicatedServerReplaysAJournaledTransferAfterACrash()
+    {
+        var world = "Crash" + System.Guid.NewGuid().ToString("N");
+        Host.Enter(dedicated: true, world: world).m_noPlacementCost = true;
+        Host.Build("RuneStorage_Lectern", new Vector3(2, 0, 0));
+        Host.Crystal(Host.Build("piece_chest_wood", new Vector3(4, 0, 2)));
+        ZNet.instance.Save(true, false, false);
+
+        Host.Enter(dedicated: true, world: world);
+        var desk = Object.FindObjectOfType<RuneLectern>().GetComponent<ZNetView>().GetZDO().m_uid;
+        var chest = Object.FindObjectOfType<Container>();
+        var (client, _, _) = Host.Peer(new Vector3(3, 0, 1));
+        var answers = new System.Collections.Generic.List<string>();
+        client.Register<ZPackage>(MutationServer.Reply, (rpc, p) => { p.ReadInt(); p.ReadString(); answers.Add(p.ReadInt() + " " + p.ReadString()); });
+        var request = new ZPackage();
+        request.Write(System.Guid.NewGuid().ToString("N"));
+        request.Write(desk);
+        request.Write(chest.GetComponent<ZNetView>().GetZDO().m_uid);
+        foreach (var value in new[] { 1, 1, -1, -1, 7 }) request.Write(value);
+        request.Write(MutationServer.Encode(Host.Item("Stone", 1)));
+        var batch = new ZPackage();
+        batch.Write(1);
+        batch.Write(request.GetArray());
+        client.Invoke(MutationServer.Request, batch);
+        FrameLoop.Run(1f);
+        Assert.Equal(new[] { "1 Transfer completed." }, answers);
+        var ledger = System.IO.Path.Combine(Utils.SaveDataPath, "RuneboundStorage", ZNet.instance.GetWorldUID().ToString());
+        Assert.Single(System.IO.Directory.GetFiles(ledger, "*.redo"));
+
+        Host.Enter(dedicated: true, world: world);
+        Assert.Equal(7, Object.FindObjectOfType<Container>().GetInventory().CountItems("Stone"));
+        ZNet.instance.Save(true, false, false);
+        FrameLoop.Step();
+        Assert.Empty(System.IO.Directory.GetFiles(ledger, "*.redo"));
+        Assert.Single(System.IO.Directory.GetFiles(ledger, "*.done"));
+    }
 }
 
 public class PhysicalAccessTests
