@@ -101,3 +101,27 @@ public class PlacementTests
         Assert.False(line.enabled);
     }
 }
+
+public class ArrangementRuleTests
+{
+    [Fact]
+    public void PlanMergesIntoTheLargestStacksAndFillsTheNearestChestByName()
+    {
+        Host.Enter();
+        var near = new Inventory("near", null, 2, 2);
+        var far = new Inventory("far", null, 2, 2);
+        near.AddItem(Host.Item("Wood", 40), 40, 0, 0);
+        near.AddItem(Host.Item("Wood", 20), 20, 1, 0);
+        far.AddItem(Host.Item("Bronze", 10), 10, 0, 0);
+        far.AddItem(Host.Item("Wood", 30), 30, 1, 0);
+        var chests = new[] { (ZDOID.None, new Vector3(5, 0, 0), far), (ZDOID.None, new Vector3(1, 0, 0), near) };
+        var plan = ChestArrangementPlan.Create(Vector3.zero, chests);
+        Assert.Equal("Sorted storage and freed 1 slot.", plan.Result);
+        plan.Apply();
+        Assert.Equal(new[] { "Bronze 10 0,0", "Wood 50 1,0", "Wood 40 0,1" },
+            near.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x)
+                .Select(i => $"{i.m_dropPrefab.name} {i.m_stack} {i.m_gridPos.x},{i.m_gridPos.y}"));
+        Assert.Empty(far.GetAllItems());
+        Assert.Equal("Storage is already sorted and consolidated.", ChestArrangementPlan.Create(Vector3.zero, chests).Result);
+    }
+}
