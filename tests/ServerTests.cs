@@ -247,6 +247,24 @@ public class ServerRuleTests
     }
 
     [Fact]
+    public void FullChestsAndAFullBackpackRefuseTheTransfer()
+    {
+        var (_, chest, window) = ServerTests.OpenServer();
+        var inventory = chest.GetInventory();
+        inventory.AddItem(Host.Item("Wood", inventory.GetWidth() * inventory.GetHeight() * 50));
+        FrameLoop.Run(2.5f);
+        var backpack = Window.CtrlDeposit("Stone", 7);
+        Assert.Equal("No connected storage space available.", MessageHud.instance.m_messages.Last());
+        backpack.AddItem(Host.Item("Bronze", (backpack.GetWidth() * backpack.GetHeight() - 1) * 30));
+        Input.Hold(KeyCode.LeftControl, true);
+        try { window.Click("Wood"); } finally { Input.Hold(KeyCode.LeftControl, false); }
+        Assert.Equal("No available items or backpack space.", MessageHud.instance.m_messages.Last());
+        FrameLoop.Run(2f);
+        Assert.Equal(7, backpack.CountItems("Stone"));
+        Assert.Equal(0, backpack.CountItems("Wood"));
+    }
+
+    [Fact]
     public void UpgradeThroughTheServerUnlocksHigherTierChests()
     {
         var lectern = Host.Lectern(open: true);
