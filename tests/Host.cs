@@ -65,6 +65,21 @@ internal static class Host
         return (client, character, serverEnd);
     }
 
+    /// <summary>Sends one deposit request from a remote client, in a batch of one as MutationClient frames it.</summary>
+    internal static void Deposit(ZRpc client, ZDOID desk, ZDOID chest, int amount, byte[] item)
+    {
+        var request = new ZPackage();
+        request.Write(System.Guid.NewGuid().ToString("N"));
+        request.Write(desk);
+        request.Write(chest);
+        foreach (var value in new[] { 1, 1, -1, -1, amount }) request.Write(value);
+        request.Write(item);
+        var batch = new ZPackage();
+        batch.Write(1);
+        batch.Write(request.GetArray());
+        client.Invoke(MutationServer.Request, batch);
+    }
+
     internal static ItemDrop.ItemData Item(string prefab, int stack)
     {
         var item = ZNetScene.instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();

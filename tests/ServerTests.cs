@@ -44,8 +44,7 @@ public class ServerTests
     public void CtrlClickTakeShowsItsPendingDeliveryOnTheBackpack()
     {
         var (_, chest, window) = OpenServer(("Iron", 5));
-        Input.Hold(KeyCode.LeftControl, true);
-        try { window.Click("Iron"); } finally { Input.Hold(KeyCode.LeftControl, false); }
+        window.Click("Iron", KeyCode.LeftControl);
         string[] Pending() => Object.FindObjectsOfType<TMPro.TMP_Text>()
             .Where(t => t.transform.parent.name == "Runebound pending delivery" && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
         Assert.Equal(new[] { "+5" }, Pending());
@@ -111,16 +110,7 @@ public class JournalTests
         var (client, _, _) = Host.Peer(new Vector3(3, 0, 1));
         var answers = new System.Collections.Generic.List<string>();
         client.Register<ZPackage>(MutationServer.Reply, (rpc, p) => { p.ReadInt(); p.ReadString(); answers.Add(p.ReadInt() + " " + p.ReadString()); });
-        var request = new ZPackage();
-        request.Write(System.Guid.NewGuid().ToString("N"));
-        request.Write(desk);
-        request.Write(chest.GetComponent<ZNetView>().GetZDO().m_uid);
-        foreach (var value in new[] { 1, 1, -1, -1, 7 }) request.Write(value);
-        request.Write(MutationServer.Encode(Host.Item("Stone", 1)));
-        var batch = new ZPackage();
-        batch.Write(1);
-        batch.Write(request.GetArray());
-        client.Invoke(MutationServer.Request, batch);
+        Host.Deposit(client, desk, chest.GetComponent<ZNetView>().GetZDO().m_uid, 7, MutationServer.Encode(Host.Item("Stone", 1)));
         FrameLoop.Run(1f);
         Assert.Equal(new[] { "1 Transfer completed." }, answers);
         var ledger = System.IO.Path.Combine(Utils.SaveDataPath, "RuneboundStorage", ZNet.instance.GetWorldUID().ToString());
@@ -223,18 +213,7 @@ public class ServerRuleTests
         client.Register<ZPackage>(MutationServer.Reply, (rpc, p) => answers++);
         void Send(int count)
         {
-            for (var i = 0; i < count; i++)
-            {
-                var request = new ZPackage();
-                request.Write(System.Guid.NewGuid().ToString("N"));
-                request.Write(ZDOID.None);
-                request.Write(ZDOID.None);
-                foreach (var value in new[] { 1, 1, 0, 0, 1, 0 }) request.Write(value);
-                var batch = new ZPackage();
-                batch.Write(1);
-                batch.Write(request.GetArray());
-                client.Invoke(MutationServer.Request, batch);
-            }
+            for (var i = 0; i < count; i++) Host.Deposit(client, ZDOID.None, ZDOID.None, 1, new byte[0]);
             FrameLoop.Step();
             FrameLoop.Step();
         }
@@ -256,8 +235,7 @@ public class ServerRuleTests
         var backpack = Window.CtrlDeposit("Stone", 7);
         Assert.Equal("No connected storage space available.", MessageHud.instance.m_messages.Last());
         backpack.AddItem(Host.Item("Bronze", (backpack.GetWidth() * backpack.GetHeight() - 1) * 30));
-        Input.Hold(KeyCode.LeftControl, true);
-        try { window.Click("Wood"); } finally { Input.Hold(KeyCode.LeftControl, false); }
+        window.Click("Wood", KeyCode.LeftControl);
         Assert.Equal("No available items or backpack space.", MessageHud.instance.m_messages.Last());
         FrameLoop.Run(2f);
         Assert.Equal(7, backpack.CountItems("Stone"));

@@ -47,6 +47,12 @@ internal sealed class Window
     internal InputField Search => Panel.GetComponentInChildren<InputField>();
 
     internal void Click(string topic) => Click(System.Array.FindIndex(Cells, c => c.m_tooltip.m_topic == topic));
+    /// <summary>Clicks a row while a key is held, as Ctrl-click and Shift-click do.</summary>
+    internal void Click(string topic, KeyCode held)
+    {
+        Input.Hold(held, true);
+        try { Click(topic); } finally { Input.Hold(held, false); }
+    }
     internal void Click(int cell)
     {
         Cells[cell].GetComponentInChildren<UIInputHandler>(true).m_onLeftDown(null);

@@ -18,8 +18,7 @@ public class WindowTests
     {
         var (lectern, chest) = Window.Linked(("Iron", 5), ("Wood", 40));
         var window = Window.Open(lectern);
-        Input.Hold(KeyCode.LeftControl, true);
-        try { window.Click("Iron"); } finally { Input.Hold(KeyCode.LeftControl, false); }
+        window.Click("Iron", KeyCode.LeftControl);
         Assert.Equal(5, Player.m_localPlayer.GetInventory().CountItems("Iron"));
         Assert.Equal(0, chest.GetInventory().CountItems("Iron"));
         Assert.Equal(new[] { "Wood x40" }, window.Rows);
@@ -34,8 +33,7 @@ public class WindowTests
         window.Click("Wood");
         backpack.Click(new Vector2i(0, 0), InventoryGrid.Modifier.Select);
         Assert.Equal(40, Player.m_localPlayer.GetInventory().CountItems("Wood"));
-        Input.Hold(KeyCode.LeftShift, true);
-        try { window.Click("Iron"); } finally { Input.Hold(KeyCode.LeftShift, false); }
+        window.Click("Iron", KeyCode.LeftShift);
         Assert.True(window.Splitting);
         InventoryGui.instance.OnSplitOk(2);
         backpack.Click(new Vector2i(1, 0), InventoryGrid.Modifier.Select);
