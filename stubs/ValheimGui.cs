@@ -255,7 +255,6 @@ public class InventoryGui : MonoBehaviour
     private void UpdateContainer(Player player)
     {
         if (!m_visible || !player) return;
-        m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         m_container.gameObject.SetActive(m_currentContainer);
         if (!m_currentContainer) return;
         m_containerName.text = m_currentContainer.m_name;
@@ -276,7 +275,11 @@ public class InventoryGui : MonoBehaviour
         if (mod == InventoryGrid.Modifier.Move)
         {
             var target = grid == m_playerGrid ? m_currentContainer?.GetInventory() : player.GetInventory();
-            target?.MoveItemToThis(grid.GetInventory(), item, item.m_stack, target.FindEmptySlot().x, target.FindEmptySlot().y);
+            if (target != null)
+            {
+                var slot = target.FindEmptySlot();
+                target.MoveItemToThis(grid.GetInventory(), item, item.m_stack, slot.x, slot.y);
+            }
         }
         else if (mod == InventoryGrid.Modifier.Split && item.m_stack > 1) ShowSplitDialog(item, grid.GetInventory());
         else SetupDragItem(item, grid.GetInventory(), item.m_stack);
