@@ -82,7 +82,8 @@ namespace RuneStorage
     internal static int Move(Inventory from, ItemDrop.ItemData item, IEnumerable<Inventory> targets, int amount)
     {
       if (item.m_equipped || !from.ContainsItem(item)) return 0;
-      var left = Math.Min(amount, item.m_stack);
+      var wanted = Math.Min(amount, item.m_stack);
+      var left = wanted;
       var inventories = targets.Where(target => target != null && target != from).ToList();
       void Put(Inventory target, Vector2i slot, int count)
       {
@@ -97,7 +98,7 @@ namespace RuneStorage
           if (left > 0 && stack.GetSpaceLeftInStack() > 0) Put(target, stack.m_gridPos, Math.Min(left, stack.GetSpaceLeftInStack()));
       foreach (var target in inventories)
         while (left > 0 && target.HaveEmptySlot()) Put(target, target.FindEmptySlot(), Math.Min(left, item.m_shared.m_maxStackSize));
-      var moved = Math.Min(amount, item.m_stack) - left;
+      var moved = wanted - left;
       if (moved > 0) from.RemoveItem(item, moved);
       return moved;
     }
@@ -114,8 +115,7 @@ namespace RuneStorage
       if (query.Length == 0) return 0;
       if (string.Equals(name, query, StringComparison.OrdinalIgnoreCase)) return 0;
       if (name.StartsWith(query, StringComparison.OrdinalIgnoreCase)) return 1;
-      var at = name.IndexOf(query, StringComparison.OrdinalIgnoreCase);
-      if (at < 0) return -1;
+      if (name.IndexOf(query, StringComparison.OrdinalIgnoreCase) < 0) return -1;
       var words = name.Split(' ', '-');
       return words.Any(word => word.StartsWith(query, StringComparison.OrdinalIgnoreCase)) ? 2 : 3;
     }
