@@ -38,16 +38,23 @@ internal static class Host
     internal static GameObject Build(string prefab, Vector3 aim, Vector3? normal = null)
     {
         var player = Player.m_localPlayer;
-        var piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
         var before = Object.FindObjectsOfType<Piece>();
+        var placed = player.TryPlacePiece(Ghost(prefab, aim, normal));
+        player.SetupPlacementGhost(null);
+        FrameLoop.Step();
+        return placed ? System.Array.Find(Object.FindObjectsOfType<Piece>(), p => System.Array.IndexOf(before, p) < 0)?.gameObject : null;
+    }
+
+    /// <summary>Chooses a piece from the Hammer and aims its ghost at a point.</summary>
+    internal static Piece Ghost(string prefab, Vector3 aim, Vector3? normal = null)
+    {
+        var player = Player.m_localPlayer;
+        var piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
         player.m_lookPoint = aim;
         player.m_lookNormal = normal ?? Vector3.up;
         player.SetupPlacementGhost(piece);
         player.UpdatePlacementGhost(false);
-        var placed = player.TryPlacePiece(piece);
-        player.SetupPlacementGhost(null);
-        FrameLoop.Step();
-        return placed ? System.Array.Find(Object.FindObjectsOfType<Piece>(), p => System.Array.IndexOf(before, p) < 0)?.gameObject : null;
+        return piece;
     }
 
     /// <summary>A tier-1 crystal built on the front face of a chest.</summary>

@@ -72,14 +72,11 @@ public class PlacementTests
         Host.Lectern();
         var player = Player.m_localPlayer;
         var iron = Host.Build("piece_chest", new Vector3(4, 0, 2));
-        player.m_lookPoint = iron.transform.position + new Vector3(0, .4f, .4f);
-        player.m_lookNormal = Vector3.forward;
-        player.SetupPlacementGhost(ZNetScene.instance.GetPrefab("RuneStorage_Crystal1").GetComponent<Piece>());
-        player.UpdatePlacementGhost(false);
+        var face = iron.transform.position + new Vector3(0, .4f, .4f);
+        Host.Ghost("RuneStorage_Crystal1", face, Vector3.forward);
         Hud.instance.UpdateCrosshair(player, 0);
         Assert.Equal("Use the Iron-bound runestone", Hud.instance.m_hoverName.text);
-        player.SetupPlacementGhost(ZNetScene.instance.GetPrefab("RuneStorage_Crystal2").GetComponent<Piece>());
-        player.UpdatePlacementGhost(false);
+        Host.Ghost("RuneStorage_Crystal2", face, Vector3.forward);
         Hud.instance.UpdateCrosshair(player, 0);
         Assert.Equal("Needs a Runekeeper of tier 2", Hud.instance.m_hoverName.text);
     }
@@ -89,9 +86,7 @@ public class PlacementTests
     {
         Host.Lectern();
         var player = Player.m_localPlayer;
-        player.m_lookPoint = new Vector3(2, 0, 10);
-        player.SetupPlacementGhost(ZNetScene.instance.GetPrefab("RuneStorage_Relay").GetComponent<Piece>());
-        player.UpdatePlacementGhost(false);
+        Host.Ghost("RuneStorage_Relay", new Vector3(2, 0, 10));
         Hud.instance.UpdateCrosshair(player, 0);
         Assert.Equal("Signal 10.0 m away", Hud.instance.m_hoverName.text);
         var line = Object.FindObjectsOfType<LineRenderer>().Single();
