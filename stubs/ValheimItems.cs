@@ -241,10 +241,11 @@ public class Inventory
         fromInventory.Changed();
     }
 
+    /// <summary>Raises m_onChanged, which the container's owner also saves from, when asked to save or notify.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Changed(bool save = true, bool notify = true)
     {
-        if (notify) m_onChanged?.Invoke();
+        if (save || notify) m_onChanged?.Invoke();
     }
 
     /// <summary>Version, count, then each item by prefab name; custom data in key order so equal items give equal bytes.</summary>

@@ -113,6 +113,9 @@ public class WindowTests
         var stacks = chest.GetInventory().GetAllItems().Concat(second.GetComponent<Container>().GetInventory().GetAllItems()).ToList();
         Assert.Equal(new[] { 35 }, stacks.Select(s => s.m_stack));
         Assert.NotEmpty(MessageHud.instance.m_messages);
+        ZNet.instance.Save(true, false, false);
+        Host.Enter(world: ZNet.instance.GetWorld().m_name);
+        Assert.Equal(new[] { 35 }, Object.FindObjectsOfType<Container>().SelectMany(c => c.GetInventory().GetAllItems()).Select(s => s.m_stack));
     }
 }
 
