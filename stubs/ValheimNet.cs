@@ -583,7 +583,9 @@ public class ZNetView : MonoBehaviour
     internal static ZDO m_initZDO;
     public bool m_persistent;
     private ZDO zdo;
-    private readonly Dictionary<string, Action<long, object[]>> handlers = new Dictionary<string, Action<long, object[]>>();
+    private Dictionary<string, Action<long, object[]>> handlers = new Dictionary<string, Action<long, object[]>>();
+
+    internal override void OnCloned(Dictionary<object, object> map) => handlers = new Dictionary<string, Action<long, object[]>>();
 
     private void Awake()
     {

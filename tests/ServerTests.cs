@@ -134,6 +134,7 @@ public class PhysicalAccessTests
         Player.m_localPlayer.m_noPlacementCost = true;
         var chest = Host.Build("piece_chest_wood", new Vector3(4, 0, 2));
         Host.Crystal(chest);
+        Host.Build("piece_chest_wood", new Vector3(-2, 0, 2));
         var chestId = chest.GetComponent<ZNetView>().GetZDO().m_uid;
         var (clientEnd, character, serverEnd) = Host.Peer(new Vector3(5, 0, 2));
         var answered = new System.Collections.Generic.List<(int Token, long Owner)>();
@@ -154,6 +155,9 @@ public class PhysicalAccessTests
         Ask(6);
         Assert.Single(answered);
         serverEnd.Close();
+        // Used by hand, the chest opens itself, not the one built after it.
+        chest.GetComponent<Container>().Interact(Player.m_localPlayer, false, false);
+        Assert.True(chest.GetComponent<Container>().IsInUse());
     }
 }
 
