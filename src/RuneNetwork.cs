@@ -130,9 +130,11 @@ namespace RuneStorage
       var prefab = PrefabManager.Instance.CreateEmptyPrefab(name, true);
       prefab.GetComponent<ZNetView>().m_persistent = true;
       prefab.AddComponent<WearNTear>();
-      var collider = prefab.AddComponent<BoxCollider>();
-      collider.center = mesh.bounds.center;
-      collider.size = mesh.bounds.size;
+      // The lamp sits off the console's origin; centred, it stands where the piece is placed.
+      var centre = mesh.bounds.center;
+      mesh.vertices = mesh.vertices.Select(vertex => vertex - centre).ToArray();
+      mesh.RecalculateBounds();
+      prefab.AddComponent<BoxCollider>().size = mesh.bounds.size;
       prefab.AddComponent<MeshFilter>().sharedMesh = mesh;
       renderer = prefab.AddComponent<MeshRenderer>();
       return prefab;

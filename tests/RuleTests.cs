@@ -76,6 +76,9 @@ public class PlacementTests
         Host.Ghost("RuneStorage_Crystal1", face, Vector3.forward);
         Hud.instance.UpdateCrosshair(player, 0);
         Assert.Equal("Use the Iron-bound runestone", Hud.instance.m_hoverName.text);
+        // Putting the first runestone away takes a frame, as it does for a player.
+        player.SetupPlacementGhost(null);
+        FrameLoop.Step();
         Host.Ghost("RuneStorage_Crystal2", face, Vector3.forward);
         Hud.instance.UpdateCrosshair(player, 0);
         Assert.Equal("Needs a Runekeeper of tier 2", Hud.instance.m_hoverName.text);
