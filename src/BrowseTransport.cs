@@ -192,7 +192,7 @@ internal sealed class BrowseSession
 		foreach (var pair in sources)
 			if (pair.Key == source && pair.Key.GetAllItems().Any(current => current.m_dropPrefab == item.m_dropPrefab && filter(current)))
 			{
-				// Only the first snapshot chest holding a match is queued.
+				// Only the row's source chest is queued, and only while it still holds a match.
 				queuedPrefab = Utils.GetPrefabName(item.m_dropPrefab);
 				queuedFilter = filter;
 				queuedChest = pair.Value;

@@ -12,7 +12,8 @@ internal static class Host
         GameHost.Create(server, dedicated, open, world ?? "Test" + System.Guid.NewGuid().ToString("N"));
         // Each test is a fresh game process for the mod, so earlier patches are removed first.
         new Harmony("taldetra.valheim.runelectern").UnpatchAll("taldetra.valheim.runelectern");
-        // The Epic Loot stand-in loads first, as BepInEx orders soft dependencies.
+        // The Epic Loot stand-in loads first: the plugin declares no dependency on it, and the rarity
+        // bridge looks the add-on up once, when its type first initialises.
         Chainloader.Load<EpicLoot.EpicLoot>();
         var plugin = Chainloader.Load<LecternPlugin>();
         PrefabManager.RaiseVanillaPrefabsAvailable();
