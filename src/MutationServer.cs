@@ -860,8 +860,9 @@ static class MutationServer { // Server owns every placement mutation.
   // A rejected transfer still writes a receipt. The client must never fall back
   // to its own local world instance merely because the server omitted a reply.
   static void Answer(Operation op, int state, string message) {
-    // Only the first refusal reason is recorded, so later answers for the same id repeat it.
-    if (state == 0 && op.File != null && !File.Exists(op.File + ".refused")) {
+    // Only the first refusal reason is recorded, so later answers for the same id repeat it. A
+    // refusal before the request has its receipt file, such as bad item data, records nothing.
+    if (state == 0 && op.File != "" && !File.Exists(op.File + ".refused")) {
       var refusal = new ZPackage(); refusal.Write(op.Digest); refusal.Write(message);
       WriteRecord(op.File + ".refused", refusal.GetArray());
     }

@@ -230,6 +230,27 @@ public class ServerRuleTests
     }
 
     [Fact]
+    public void ItemLengthThatMissesThePacketIsRefusedWithoutAStrayReceipt()
+    {
+        Host.Enter();
+        var (client, _, _) = Host.Peer(new Vector3(5, 0, 2));
+        var answers = new System.Collections.Generic.List<string>();
+        client.Register<ZPackage>(MutationServer.Reply, (rpc, p) => { p.ReadInt(); p.ReadString(); answers.Add(p.ReadInt() + " " + p.ReadString()); });
+        var request = new ZPackage();
+        request.Write(System.Guid.NewGuid().ToString("N"));
+        request.Write(ZDOID.None);
+        request.Write(ZDOID.None);
+        foreach (var value in new[] { 1, 1, -1, -1, 1, 4 }) request.Write(value);
+        var batch = new ZPackage();
+        batch.Write(1);
+        batch.Write(request.GetArray());
+        client.Invoke(MutationServer.Request, batch);
+        FrameLoop.Run(.5f);
+        Assert.Equal(new[] { "0 Invalid item data." }, answers);
+        Assert.False(System.IO.File.Exists(".refused"));
+    }
+
+    [Fact]
     public void FullChestsAndAFullBackpackRefuseTheTransfer()
     {
         var (_, chest, window) = ServerTests.OpenServer();
