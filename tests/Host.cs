@@ -73,15 +73,16 @@ internal static class Host
         return (client, character, serverEnd);
     }
 
-    /// <summary>Sends one deposit request from a remote client, in a batch of one as MutationClient frames it.</summary>
-    internal static void Deposit(ZRpc client, ZDOID desk, ZDOID chest, int amount, byte[] item)
+    /// <summary>Sends one deposit request from a remote client, in a batch of one as MutationClient frames it; itemLength, when given, is declared in place of the item's true length.</summary>
+    internal static void Deposit(ZRpc client, ZDOID desk, ZDOID chest, int amount, byte[] item, int? itemLength = null)
     {
         var request = new ZPackage();
         request.Write(System.Guid.NewGuid().ToString("N"));
         request.Write(desk);
         request.Write(chest);
         foreach (var value in new[] { 1, 1, -1, -1, amount }) request.Write(value);
-        request.Write(item);
+        request.Write(itemLength ?? item.Length);
+        foreach (var part in item) request.Write(part);
         var batch = new ZPackage();
         batch.Write(1);
         batch.Write(request.GetArray());

@@ -236,15 +236,7 @@ public class ServerRuleTests
         var (client, _, _) = Host.Peer(new Vector3(5, 0, 2));
         var answers = new System.Collections.Generic.List<string>();
         client.Register<ZPackage>(MutationServer.Reply, (rpc, p) => { p.ReadInt(); p.ReadString(); answers.Add(p.ReadInt() + " " + p.ReadString()); });
-        var request = new ZPackage();
-        request.Write(System.Guid.NewGuid().ToString("N"));
-        request.Write(ZDOID.None);
-        request.Write(ZDOID.None);
-        foreach (var value in new[] { 1, 1, -1, -1, 1, 4 }) request.Write(value);
-        var batch = new ZPackage();
-        batch.Write(1);
-        batch.Write(request.GetArray());
-        client.Invoke(MutationServer.Request, batch);
+        Host.Deposit(client, ZDOID.None, ZDOID.None, 1, new byte[0], itemLength: 4);
         FrameLoop.Run(.5f);
         Assert.Equal(new[] { "0 Invalid item data." }, answers);
         Assert.False(System.IO.File.Exists(".refused"));
