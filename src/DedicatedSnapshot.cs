@@ -20,21 +20,21 @@ namespace RuneStorage {
         var renderer = mounted.AddComponent<MeshRenderer>();
         // Mesh names are a four-letter prefix and a tier digit, as "Body3" gives 3 and "Lamp2"
         // gives 2. A shorter or non-numeric name throws here.
-        int routeTier = int.Parse(path.Substring(4));
+        int tier = int.Parse(path.Substring(4));
         bool body = path.StartsWith("Body");
         // The second argument is true for every body and for the tier 1 lamp, matching what
         // ShowTier(root, 1) sets.
-        renderer.sharedMaterials = ArcaneMaterials.Finish(routeTier, body || routeTier == 1);
+        renderer.sharedMaterials = ArcaneMaterials.Finish(tier, body || tier == 1);
         if (body) {
           // Tier 1 gives height .557, width .24, depth .1872 and centre height 1.4235. Tier 4
           // gives height .818 and width .348.
-          float height = .47f + routeTier * .087f;
-          float plinthWidth = 2 * (.102f + routeTier * .018f);
+          float height = .47f + tier * .087f;
+          float plinthWidth = 2 * (.102f + tier * .018f);
           var collider = mounted.AddComponent<BoxCollider>();
           collider.center = new Vector3(0, 1.145f + height / 2, -.12f);
           collider.size = new Vector3(plinthWidth, height, plinthWidth * .78f);
           // Only the tier 1 body starts active, the same state ShowTier(root, 1) produces.
-          mounted.SetActive(routeTier == 1);
+          mounted.SetActive(tier == 1);
         }
       }
     }

@@ -407,11 +407,11 @@ namespace RuneStorage
 
         internal static void Upgrade(RuneLectern desk, BrowseSession browse)
         {
-            // Upgrades need an empty queue and a tier from 1 to 3. Settings is indexed by tier
+            // Upgrades need an empty queue and a tier from 1 to 3. UpgradeCosts is indexed by tier
             // minus one.
             if (!StartAllowed() || pending.Count != 0 || browse.Tier < 1 || browse.Tier >= 4) { return; }
             var payment = new List<(ItemDrop.ItemData Item, int Quantity)>();
-            foreach (var requirement in RuneLectern.Settings[browse.Tier - 1])
+            foreach (var requirement in RuneLectern.UpgradeCosts[browse.Tier - 1])
             {
                 var remaining = requirement.Amount;
                 foreach (var item in Pack.GetAllItems().Where(i => !i.m_equipped && i.m_dropPrefab && Utils.GetPrefabName(i.m_dropPrefab) == requirement.Prefab))

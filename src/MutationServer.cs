@@ -365,7 +365,7 @@ static class MutationServer { // Server owns every placement mutation.
     var participant = 0;
     // The plan is applied to the throwaway inventories only. Each changed chest gets its After
     // bytes and a marker such as id:digest:0, id:digest:1 in plan order.
-    foreach (var by in plan.ChangedInventories) { var pp = inventories[by]; pp.After = Serialize(by); pp.Marker = ParticipantMarker(request.Marker, participant++); }
+    foreach (var inventory in plan.ChangedInventories) { var chest = inventories[inventory]; chest.After = Serialize(inventory); chest.Marker = ParticipantMarker(request.Marker, participant++); }
     // No reply is sent yet. ServiceArrangement acquires the leases, applies the change and
     // answers.
     arrangement = new ArrangementOperation { Request = request, Chests = changes, DeskPosition = deskPosition,

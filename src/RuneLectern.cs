@@ -62,7 +62,7 @@ namespace RuneStorage
 
     internal const int MaxTier = 4;
     private const string TierKey = "RuneLectern.Tier";
-    internal static readonly (string Prefab, int Amount)[][] Settings =
+    internal static readonly (string Prefab, int Amount)[][] UpgradeCosts =
     {
       new[] { ("Iron", 4), ("ShardBonemass_TW", 2) },
       new[] { ("BlackMetal", 4), ("ShardYagluth_TW", 2) },
@@ -77,23 +77,23 @@ namespace RuneStorage
 
     internal string UpgradeLabel => UpgradeLabels[Tier - 1];
     /// <summary>
-    /// Settings row Tier - 1 is the cost of moving from Tier to Tier + 1. There are MaxTier - 1
+    /// UpgradeCosts row Tier - 1 is the cost of moving from Tier to Tier + 1. There are MaxTier - 1
     /// rows, so MaxTier has no cost and never indexes the array. For example, tier 2 costs 4
     /// BlackMetal and 2 ShardYagluth_TW.
     /// </summary>
-    internal string UpgradeCost => Tier == MaxTier ? "" : string.Join(" + ", Settings[Tier - 1]
+    internal string UpgradeCost => Tier == MaxTier ? "" : string.Join(" + ", UpgradeCosts[Tier - 1]
       .Select(item => $"{item.Amount} {Localization.instance.Localize(ItemName(item.Prefab))}"));
     /// <summary>
     /// Affordability is counted by display name, the same key that RemoveItem uses in Upgrade.
     /// </summary>
-    internal bool CanAfford => Tier < MaxTier && Settings[Tier - 1].All(item =>
+    internal bool CanAfford => Tier < MaxTier && UpgradeCosts[Tier - 1].All(item =>
       Player.m_localPlayer.GetInventory().CountItems(ItemName(item.Prefab)) >= item.Amount);
 
     internal bool Upgrade()
     {
       if (!CanUse() || !CanAfford) return false;
       var tier = Tier;
-      foreach (var item in Settings[tier - 1])
+      foreach (var item in UpgradeCosts[tier - 1])
         Player.m_localPlayer.GetInventory().RemoveItem(ItemName(item.Prefab), item.Amount);
       View.GetZDO().Set(TierKey, tier + 1);
       UpdateLights();
