@@ -25,19 +25,19 @@ namespace RuneStorage {
     private static bool Supports(WearNTear surface) {
       // The chosen chest counts as a supporting surface even when its own WearNTear does not, so a
       // crystal ghost resting on it is not rejected as unsupported.
-      return surface.m_supports || ((bool)mount && mount.gameObject == surface.gameObject);
+      return surface.m_supports || (mount && mount.gameObject == surface.gameObject);
     }
 
     private static void ApplyMount(GameObject ghost) {
       // Only the ghost seen by this frame's ray test is moved. Any other ghost keeps the game's
       // position.
-      if ((bool)mount && ghost == previewGhost) {
+      if (mount && ghost == previewGhost) {
         ghost.transform.SetPositionAndRotation(mountPosition, mountRotation);
       }
     }
 
     internal static void BindPlacedCrystal(RuneConnector crystal) {
-      if ((bool)committingMount) {
+      if (committingMount) {
         crystal.Bind(committingMount);
       }
     }

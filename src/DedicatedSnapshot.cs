@@ -157,8 +157,7 @@ namespace RuneStorage {
           new SimulationDistance(nearRadius + searchRadius, 0, true), loaded, null);
       var blocked = new List<(Vector3 position, float radius)>();
       foreach (var obj in loaded) {
-        float radius;
-        if (WardRadii.TryGetValue(obj.GetPrefab(), out radius) &&
+        if (WardRadii.TryGetValue(obj.GetPrefab(), out float radius) &&
             obj.GetBool(ZDOVars.s_enabled, false) &&
             !WardPermits(obj, characterId)) {
           blocked.Add((obj.GetPosition(), radius));
@@ -187,7 +186,7 @@ namespace RuneStorage {
       }
       if (!Eligible(deskZdo)) { return false; }
       tier = Mathf.Clamp(deskZdo.GetInt("RuneLectern.Tier", 1), 1, 4);
-      if ((targetId == deskId)) { return true; }
+      if (targetId == deskId) { return true; }
       var focusChest = targetId == ZDOID.None ? null : manager.GetZDO(targetId);
       if (targetId != ZDOID.None && (focusChest == null ||
           !ChestTiers.ContainsKey(focusChest.GetPrefab()) || !Eligible(focusChest))) {
@@ -203,10 +202,9 @@ namespace RuneStorage {
       foreach (var obj in loaded) {
         int prefab = obj.GetPrefab();
         if (prefab == RelayHash && Eligible(obj)) { relays.Add(obj.GetPosition()); continue; }
-        int crystalTier;
         // Crystals above the desk tier are ignored. With a focus chest, only crystals carrying its
         // id are kept.
-        if (CrystalTiers.TryGetValue(prefab, out crystalTier) && crystalTier <= tier &&
+        if (CrystalTiers.TryGetValue(prefab, out int crystalTier) && crystalTier <= tier &&
             (focusChest == null || obj.GetString("RuneStorage.ChestCrystalId", "") == focus) &&
             Eligible(obj)) { mounted.Add(obj); continue; }
         if (focusChest == null && ChestTiers.ContainsKey(prefab) && Eligible(obj)) {

@@ -73,7 +73,7 @@ namespace RuneStorage {
 
     [HarmonyPatch]
     private static class Placement {
-      private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods() {
+      private static IEnumerable<System.Reflection.MethodBase> TargetMethods() {
         yield return AccessTools.Method(typeof(Player), nameof(Player.TryPlacePiece));
         yield return AccessTools.Method(typeof(Player), nameof(Player.PlacePiece));
       }

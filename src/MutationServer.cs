@@ -11,16 +11,16 @@
  */
 namespace RuneStorage;
 
-using global::System;
-using global::System.Collections.Generic;
-using global::System.Globalization;
-using global::System.IO;
-using global::System.Linq;
-using global::System.Reflection.Emit;
-using global::System.Runtime.InteropServices;
-using global::System.Security.Cryptography;
-using global::System.Text;
-using global::System.Threading;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using HarmonyLib;
 using UnityEngine;
 
@@ -158,7 +158,7 @@ static class MutationServer { // Server owns every placement mutation.
     /// </summary>
     static void Postfix(ZNet __instance, ref bool __result) {
       if (!__result || !__instance.IsServer()) return;
-      loadedWorld = __instance; loadedSave = (long)SaveSystem.GetSaveNumber();
+      loadedWorld = __instance; loadedSave = SaveSystem.GetSaveNumber();
       try { if (__instance.IsDedicated()) LoadJournal(__instance); RecoverArrangements(__instance); }
       catch (Exception error) { StopJournal("Cannot recover Runebound storage: " + error); __result = false; }
     }
@@ -969,7 +969,7 @@ static class MutationServer { // Server owns every placement mutation.
   /// A record counts as lost with the world when its save number equals the current save number, or
   /// the number captured when this world was loaded.
   /// </summary>
-  static bool RolledBack(long previousSave) => previousSave == (long)SaveSystem.GetSaveNumber()
+  static bool RolledBack(long previousSave) => previousSave == SaveSystem.GetSaveNumber()
     || ReferenceEquals(loadedWorld, ZNet.instance) && previousSave == loadedSave;
   // Reinitialize whenever the server session changes.
   static void Initialize() {
