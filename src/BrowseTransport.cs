@@ -220,7 +220,7 @@ internal sealed class BrowseSession
 		package.Write(partial);
 		MutationClient.SnapshotStarted(this);
 		var ownedIds = MutationClient.SnapshotOperations(desk)
-			.Where(op => !partial || op.Chest == target).Take(64).ToArray();
+			.Where(op => !partial || op.Chest == target).Take(BrowseTransport.MaxTracked).ToArray();
 		package.Write(ownedIds.Length);
 		foreach (var id in ownedIds) { package.Write(id.Chest); package.Write(id.Id); }
 		if (partial || target == ZDOID.None)

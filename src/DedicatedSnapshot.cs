@@ -44,7 +44,7 @@ namespace RuneStorage {
     /// outside 1-4 hides every body.
     /// </summary>
     internal static void ShowTier(Transform root, int tier) {
-      for (int selected = 1; selected <= 4; ++selected) {
+      for (int selected = 1; selected <= RuneLectern.MaxTier; ++selected) {
         root.Find("Body" + selected).gameObject.SetActive(selected == tier);
         root.Find("Lamp" + selected).GetComponent<MeshRenderer>().sharedMaterials =
             ArcaneMaterials.Finish(selected, selected <= tier);
@@ -74,7 +74,7 @@ namespace RuneStorage {
       { "piece_chest_blackmetal".GetStableHashCode(), 3 },
       { "piece_chest_grausten".GetStableHashCode(), 4 },
     };
-    private static readonly Dictionary<int, int> CrystalTiers = Enumerable.Range(1, 4)
+    private static readonly Dictionary<int, int> CrystalTiers = Enumerable.Range(1, RuneLectern.MaxTier)
         .ToDictionary(tier => ("RuneStorage_Crystal" + tier).GetStableHashCode(), tier => tier);
     /// <summary>
     /// Ward radius by prefab hash, rebuilt only when the scene instance changes.
@@ -185,7 +185,7 @@ namespace RuneStorage {
         return true;
       }
       if (!Eligible(deskZdo)) { return false; }
-      tier = Mathf.Clamp(deskZdo.GetInt("RuneLectern.Tier", 1), 1, 4);
+      tier = Mathf.Clamp(deskZdo.GetInt("RuneLectern.Tier", 1), 1, RuneLectern.MaxTier);
       if (targetId == deskId) { return true; }
       var focusChest = targetId == ZDOID.None ? null : manager.GetZDO(targetId);
       if (targetId != ZDOID.None && (focusChest == null ||

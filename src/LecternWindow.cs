@@ -954,7 +954,7 @@ namespace RuneStorage
                 : $"Tier {tier}     Slots {slotsUsed} / {slotsTotal}";
             upgradeTip.m_text = desk.UpgradeCost;
             // The upgrade tooltip is off from tier 4 upward.
-            upgradeTip.enabled = desk.Tier < 4;
+            upgradeTip.enabled = desk.Tier < RuneLectern.MaxTier;
             upgrade.GetComponentInChildren<Text>().text = desk.UpgradeLabel;
             // Locally only affordability matters. With a browse session, the session's tier must
             // also equal the lectern's and no request may be in progress.

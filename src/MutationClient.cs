@@ -275,7 +275,7 @@ namespace RuneStorage
             if (!Sync()) { Tell("Waiting for the server transaction ledger."); return false; }
             // At most 32 intents wait for the server, and at most 64 are tracked including
             // confirmed ones.
-            if (pending.Count >= Limit || pending.Count + confirmed.Count >= 64)
+            if (pending.Count >= Limit || pending.Count + confirmed.Count >= BrowseTransport.MaxTracked)
             { Tell("Finishing the current batch of transfers."); return false; }
             return true;
         }
@@ -409,7 +409,7 @@ namespace RuneStorage
         {
             // Upgrades need an empty queue and a tier from 1 to 3. UpgradeCosts is indexed by tier
             // minus one.
-            if (!StartAllowed() || pending.Count != 0 || browse.Tier < 1 || browse.Tier >= 4) { return; }
+            if (!StartAllowed() || pending.Count != 0 || browse.Tier < 1 || browse.Tier >= RuneLectern.MaxTier) { return; }
             var payment = new List<(ItemDrop.ItemData Item, int Quantity)>();
             foreach (var requirement in RuneLectern.UpgradeCosts[browse.Tier - 1])
             {
@@ -430,10 +430,10 @@ namespace RuneStorage
         private static bool Begin(RuneLectern desk, ZDOID target, int kind, int tier, Vector2i source,
             int quantity, ItemDrop.ItemData item, Vector2i destination, List<(ItemDrop.ItemData Item, int Quantity)> payment)
         {
-            if (pending.Count >= Limit || pending.Count + confirmed.Count >= 64) { return false; }
+            if (pending.Count >= Limit || pending.Count + confirmed.Count >= BrowseTransport.MaxTracked) { return false; }
             var bytes = item == null ? Array.Empty<byte>() : MutationServer.Encode(item);
             // Item data above 64 KiB is refused before anything leaves the backpack.
-            if (bytes.Length > 65536) { Tell("This item's saved data is too large to transfer."); return false; }
+            if (bytes.Length > MutationServer.MaxItemBytes) { Tell("This item's saved data is too large to transfer."); return false; }
             var id = Guid.NewGuid().ToString("N");
             var package = new ZPackage();
             package.Write(id); package.Write(desk.ObjectId); package.Write(target); package.Write(kind);

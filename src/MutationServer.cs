@@ -774,7 +774,7 @@ static class MutationServer { // Server owns every placement mutation.
     if (!DedicatedSnapshot.TryRead(op.Sender, op.Desk, out tier, out var all, op.Target, lease, false)) return false;
     // Kind 3 needs no item, targets the desk itself, and must name the desk's current tier, which
     // must be below 4. Kinds 1 and 2 need the target chest in the snapshot and a positive amount.
-    if (op.Kind == 3) return op.Item.Length == 0 && op.Target == op.Desk && tier == op.Tier && tier < 4;
+    if (op.Kind == 3) return op.Item.Length == 0 && op.Target == op.Desk && tier == op.Tier && tier < RuneLectern.MaxTier;
     chest = all.FirstOrDefault(c => c.Id == op.Target);
     return (op.Kind == 1 || op.Kind == 2) && chest != null && op.Amount > 0;
   }
@@ -923,7 +923,7 @@ static class MutationServer { // Server owns every placement mutation.
     Initialize(); var peer = sender == ZNet.GetUID() ? null : ZNet.instance.GetPeer(sender); var character = peer == null ? sender == ZNet.GetUID() && Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0 : ZDOMan.instance.GetZDO(peer.m_characterID)?.GetLong(ZDOVars.s_playerID) ?? 0;
     if (character == 0) return Array.Empty<string>(); var subject = Subject(peer, character); var identity = chest.GetString(IdentityKey); if (identity.Length == 0) return Array.Empty<string>();
     var kept = new List<string>();
-    foreach (var id in requested.Take(64)) {
+    foreach (var id in requested.Take(BrowseTransport.MaxTracked)) {
       if (!Guid.TryParseExact(id, "N", out _)) continue;
       if (Active.TryGetValue(id, out var op)) { if (op.Applied && op.Subject == subject && op.ObjectIdentity == identity) kept.Add(id); continue; }
       if (!Completed.TryGetValue(id, out var owner)) {
@@ -1100,7 +1100,7 @@ static class MutationServer { // Server owns every placement mutation.
     // A record is rejected if its trailing hash does not match, if bytes follow the hash, if the
     // binding is not a GUID, if the revision is below 1, or if the pre-image hash is not 32 bytes
     // long.
-    var hashed = prefix.GetPos(); if (!HashBytes(whole.Take(hashed).ToArray()).SequenceEqual(prefix.ReadByteArray()) || prefix.GetPos() != whole.Length || !Guid.TryParseExact(entry.Binding, "N", out _) || entry.Revision < 1 || entry.BeforeHash.Length != MaxBatch) throw new InvalidDataException("Invalid Runebound transfer journal record " + file);
+    var hashed = prefix.GetPos(); if (!HashBytes(whole.Take(hashed).ToArray()).SequenceEqual(prefix.ReadByteArray()) || prefix.GetPos() != whole.Length || !Guid.TryParseExact(entry.Binding, "N", out _) || entry.Revision < 1 || entry.BeforeHash.Length != SHA256.HashSizeInBytes) throw new InvalidDataException("Invalid Runebound transfer journal record " + file);
     return entry;
   }
   static void LoadJournal(ZNet net) {
