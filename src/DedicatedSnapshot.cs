@@ -193,7 +193,7 @@ namespace RuneStorage {
         // An unusable focus chest returns true with an empty list.
         return true;
       }
-      var focus = focusChest?.GetString("RuneStorage.ChestCrystalId", "");
+      var focus = focusChest?.GetString(RuneEndpoint.ConnectionKey, "");
       if (focusChest != null && string.IsNullOrEmpty(focus)) { return true; }
       var relays = new List<Vector3>();
       var mounted = new List<ZDO>();
@@ -205,7 +205,7 @@ namespace RuneStorage {
         // Crystals above the desk tier are ignored. With a focus chest, only crystals carrying its
         // id are kept.
         if (CrystalTiers.TryGetValue(prefab, out int crystalTier) && crystalTier <= tier &&
-            (focusChest == null || obj.GetString("RuneStorage.ChestCrystalId", "") == focus) &&
+            (focusChest == null || obj.GetString(RuneEndpoint.ConnectionKey, "") == focus) &&
             Eligible(obj)) { mounted.Add(obj); continue; }
         if (focusChest == null && ChestTiers.ContainsKey(prefab) && Eligible(obj)) {
           focused.Add(obj);
@@ -227,10 +227,10 @@ namespace RuneStorage {
       // lookup yields an empty group.
       var crystals = mounted.Where(obj =>
           sources.Any(source => (source - obj.GetPosition()).sqrMagnitude <= 144f)).ToLookup(
-          obj => obj.GetString("RuneStorage.ChestCrystalId", ""));
+          obj => obj.GetString(RuneEndpoint.ConnectionKey, ""));
       foreach (var chest in focused) {
         int chestTier = ChestTiers[chest.GetPrefab()];
-        var crystalId = chest.GetString("RuneStorage.ChestCrystalId", "");
+        var crystalId = chest.GetString(RuneEndpoint.ConnectionKey, "");
         // A chest is listed only with a crystal id, not in use, and a reached crystal of the same
         // id and the chest's own tier mounted on it.
         if (crystalId.Length == 0 || chest.GetInt(ZDOVars.s_inUse, 0) != 0 ||

@@ -63,7 +63,7 @@ internal sealed class LegacyPipeRefund : MonoBehaviour
                 && ObjectDB.instance)
             {
                 var wood = ObjectDB.instance.GetItemPrefab("Wood");
-                var binding = ObjectDB.instance.GetItemPrefab("RuneStorage_Binding");
+                var binding = ObjectDB.instance.GetItemPrefab(RuneBinding.Prefab);
                 // If either item prefab is missing, the placeholder stays and retries next second.
                 if (wood && binding)
                 {

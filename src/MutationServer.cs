@@ -205,7 +205,7 @@ static class MutationServer { // Server owns every placement mutation.
     static void Postfix(bool writeOK) { if (!writingWorld) return; lock (saveLock) { EndJournalCheckpoint(writeOK); if (writeOK) foreach (var id in checkpoint) Saved.Add(id); checkpoint.Clear(); } }
   }
   [HarmonyPatch(typeof(ZDO), nameof(ZDO.Set), new[] { typeof(int), typeof(string) })] static class LocalBinding {
-    static readonly int bindingHash = "RuneStorage.ChestCrystalId".GetStableHashCode();
+    static readonly int bindingHash = RuneEndpoint.ConnectionKey.GetStableHashCode();
     // Binding a supported chest during the journal session makes it a candidate, so the next
     // checkpoint snapshot records its anchor.
     static void Postfix(ZDO __instance, int __0) { if (__0 == bindingHash && journalSession && ReferenceEquals(journalSession, ZNet.instance) && DedicatedSnapshot.IsSupportedChest(__instance.GetPrefab())) candidates.Add(__instance.m_uid); }
@@ -346,7 +346,7 @@ static class MutationServer { // Server owns every placement mutation.
       var inventory = new Inventory("", null, chest.Width, chest.Height);
       if (before?.Length > 0) inventory.Load(new ZPackage(before));
       inventories.Add(inventory, new ArrangementChest { Before = before, Position = zdo.GetPosition(), Width = chest.Width, Height = chest.Height,
-        Binding = zdo.GetString("RuneStorage.ChestCrystalId"), Lease = new Operation { Target = chest.Id, OriginalOwner = zdo.GetOwner(), Token = Guid.NewGuid().ToString("N") } });
+        Binding = zdo.GetString(RuneEndpoint.ConnectionKey), Lease = new Operation { Target = chest.Id, OriginalOwner = zdo.GetOwner(), Token = Guid.NewGuid().ToString("N") } });
     }
     var plan = ChestArrangementPlan.Create(deskPosition, inventories.Select(entry => (entry.Value.Lease.Target, entry.Value.Position, entry.Key)));
     // Every non-empty chest must re-serialize to exactly its stored bytes. Otherwise writing the
@@ -428,7 +428,7 @@ static class MutationServer { // Server owns every placement mutation.
     return operation.Inputs.All(chest => {
       if (!available.TryGetValue(chest.Lease.Target, out var current) || current.Width != chest.Width || current.Height != chest.Height) return false;
       var zdo = ZDOMan.instance.GetZDO(chest.Lease.Target);
-      return zdo.Persistent && zdo.GetString("RuneStorage.ChestCrystalId") == chest.Binding && zdo.GetPosition() == chest.Position
+      return zdo.Persistent && zdo.GetString(RuneEndpoint.ConnectionKey) == chest.Binding && zdo.GetPosition() == chest.Position
         && (zdo.GetByteArray(ZDOVars.s_items) ?? Array.Empty<byte>()).SequenceEqual(chest.Before ?? Array.Empty<byte>());
     });
   }
@@ -565,7 +565,7 @@ static class MutationServer { // Server owns every placement mutation.
         // The player must own their character, stand within 8 units of a bound, supported chest,
         // and the chest must not be queued or arranged.
         if (chest == null || player == null || player.GetOwner() != peer.m_uid || Vector3.Distance(player.GetPosition(), chest.GetPosition()) > 8
-          || !DedicatedSnapshot.IsSupportedChest(chest.GetPrefab()) || chest.GetString("RuneStorage.ChestCrystalId").Length == 0) return;
+          || !DedicatedSnapshot.IsSupportedChest(chest.GetPrefab()) || chest.GetString(RuneEndpoint.ConnectionKey).Length == 0) return;
         if (Waiting.ContainsKey(id) || ArrangementReserves(id)) return;
         // NativeBarrier can force a synchronous save to release a journal-held chest. When it
         // cannot release the chest, no reply is sent and the client times out.
@@ -588,7 +588,7 @@ static class MutationServer { // Server owns every placement mutation.
     // crystal binding. The replayed native call sets invokingNative and passes through.
     var net = ZNet.instance; if (invokingNative || !net || net.IsServer() || !ReferenceEquals(actor, Player.m_localPlayer)) return false;
     var view = chest.GetComponent<ZNetView>();
-    if (!view || !view.IsValid() || view.GetZDO().GetString("RuneStorage.ChestCrystalId").Length == 0) return false;
+    if (!view || !view.IsValid() || view.GetZDO().GetString(RuneEndpoint.ConnectionKey).Length == 0) return false;
     chest.StartCoroutine(WaitForPhysical(chest, Player.m_localPlayer, view, net.GetServerRPC(), ++nativeRequest, takeAll, alt));
     return true;
   }
@@ -1062,7 +1062,7 @@ static class MutationServer { // Server owns every placement mutation.
   static Dictionary<ZDOID, Anchor>? persistedAnchors;
 
   static Anchor ReadAnchor(ZDO target) => new() {
-    Binding = target.GetString("RuneStorage.ChestCrystalId"), Items = target.GetByteArray(ZDOVars.s_items) ?? Array.Empty<byte>()
+    Binding = target.GetString(RuneEndpoint.ConnectionKey), Items = target.GetByteArray(ZDOVars.s_items) ?? Array.Empty<byte>()
   };
   static bool CanJournal(ZDO target) {
     // Only a dedicated journal session journals. The binding must be a unique GUID equal to the
@@ -1080,7 +1080,7 @@ static class MutationServer { // Server owns every placement mutation.
   static void CommitJournal(Operation op, ZDO target, byte[] after, ZPackage record) {
     // The revision is the chest's current revision plus one, and the pre-image is stored as a
     // SHA-256 hash of the current bytes.
-    var entry = new Redo { Id = op.Id, Digest = op.Digest, File = op.File, Binding = target.GetString("RuneStorage.ChestCrystalId"),
+    var entry = new Redo { Id = op.Id, Digest = op.Digest, File = op.File, Binding = target.GetString(RuneEndpoint.ConnectionKey),
       Identity = op.ObjectIdentity, Prefab = target.GetPrefab(), Target = target.m_uid, Revision = target.GetLong(JournalRevision) + 1,
       After = after, Receipt = record.GetArray(), BeforeHash = HashBytes(target.GetByteArray(ZDOVars.s_items) ?? Array.Empty<byte>()) };
     // The record is the pending fields, then binding, prefab, revision, pre-image hash and new
@@ -1109,8 +1109,8 @@ static class MutationServer { // Server owns every placement mutation.
     Dictionary<string, List<ZDO>> matching = [];
     // Bound chests are indexed by binding, and any binding seen twice is marked as duplicate.
     // Their current bytes become the baseline anchors.
-    foreach (var zdo in AllObjects(ZDOMan.instance).Values) if (DedicatedSnapshot.IsSupportedChest(zdo.GetPrefab())) { var binding = zdo.GetString("RuneStorage.ChestCrystalId"); if (binding.Length == 0) continue; if (!matching.TryGetValue(binding, out var list)) matching.Add(binding, list = []); else duplicateAnchors.Add(binding); list.Add(zdo); anchors[zdo.m_uid] = ReadAnchor(zdo); candidates.Add(zdo.m_uid); }
-    var dir = Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Legacy), "RuneboundStorage", net.GetWorldUID().ToString(CultureInfo.InvariantCulture));
+    foreach (var zdo in AllObjects(ZDOMan.instance).Values) if (DedicatedSnapshot.IsSupportedChest(zdo.GetPrefab())) { var binding = zdo.GetString(RuneEndpoint.ConnectionKey); if (binding.Length == 0) continue; if (!matching.TryGetValue(binding, out var list)) matching.Add(binding, list = []); else duplicateAnchors.Add(binding); list.Add(zdo); anchors[zdo.m_uid] = ReadAnchor(zdo); candidates.Add(zdo.m_uid); }
+    var dir = ReceiptDirectory(net);
     if (!Directory.Exists(dir)) return;
     // Records replay in revision order. A shared binding is resolved by prefab and by a position
     // within 0.1 units, so a record never lands on a look-alike chest.
@@ -1147,7 +1147,7 @@ static class MutationServer { // Server owns every placement mutation.
     if (!journalSession || !ReferenceEquals(journalSession, ZNet.instance)) return;
     foreach (var pair in dirtyChests) {
       var target = ZDOMan.instance.GetZDO(pair.Key); var entry = pair.Value;
-      if (target != null && target.GetLong(JournalRevision) == entry.Revision && target.GetString("RuneStorage.ChestCrystalId") == entry.Binding
+      if (target != null && target.GetLong(JournalRevision) == entry.Revision && target.GetString(RuneEndpoint.ConnectionKey) == entry.Binding
         && (target.GetByteArray(ZDOVars.s_items) ?? Array.Empty<byte>()).SequenceEqual(entry.After)) continue;
       throw StopJournal("A pinned chest differs from its committed transfer " + entry.Id);
     }
@@ -1290,7 +1290,7 @@ static class MutationServer { // Server owns every placement mutation.
     /// Chests that arrive through network data become candidates, so the next checkpoint records
     /// their anchors.
     /// </summary>
-    static void Postfix(ZDO __instance) { if (journalSession && ReferenceEquals(journalSession, ZNet.instance) && DedicatedSnapshot.IsSupportedChest(__instance.GetPrefab()) && __instance.GetString("RuneStorage.ChestCrystalId").Length != 0) candidates.Add(__instance.m_uid); }
+    static void Postfix(ZDO __instance) { if (journalSession && ReferenceEquals(journalSession, ZNet.instance) && DedicatedSnapshot.IsSupportedChest(__instance.GetPrefab()) && __instance.GetString(RuneEndpoint.ConnectionKey).Length != 0) candidates.Add(__instance.m_uid); }
   }
 
   // Incoming ZDO data never overwrites a chest whose inventory the server holds.
