@@ -245,13 +245,13 @@ namespace RuneStorage
             // = 166 and y 161 + 1 × 62 = 223.
             for (int i = 0; i < PageSize; i++)
             {
-                var row = UnityEngine.Object.Instantiate(gui.m_playerGrid.m_elementPrefab,
+                var cellObject = UnityEngine.Object.Instantiate(gui.m_playerGrid.m_elementPrefab,
                     panel.transform, false);
-                Place((RectTransform)row.transform, 28 + (i % Columns) * 69,
+                Place((RectTransform)cellObject.transform, 28 + (i % Columns) * 69,
                     GridTop + (i / Columns) * RowHeight, 65, 58);
                 // A copy of the loop index, so each click handler keeps its own cell number.
                 int cell = i;
-                var element = row.GetComponent<InventoryElement>();
+                var element = cellObject.GetComponent<InventoryElement>();
                 element.Initialize(i % Columns, i / Columns);
                 // Turns the queued marker into a small square rotated 45° in the top-left corner,
                 // which Refresh shows on pending rows; it takes no raycasts, so it does not
@@ -264,10 +264,10 @@ namespace RuneStorage
                 queued.localRotation = Quaternion.Euler(0, 0, 45);
                 queued.SetAsLastSibling();
                 element.m_queued.raycastTarget = false;
-                row.transform.Find("binding").gameObject.SetActive(false);
+                cellObject.transform.Find("binding").gameObject.SetActive(false);
                 // A left press on the element's input handler picks the storage cell with the
                 // captured index.
-                row.GetComponentInChildren<UIInputHandler>(true).m_onLeftDown +=
+                cellObject.GetComponentInChildren<UIInputHandler>(true).m_onLeftDown +=
                     (_) => ChooseStorage(cell);
                 cells[i] = element;
             }
