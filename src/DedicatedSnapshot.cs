@@ -185,7 +185,7 @@ namespace RuneStorage {
         return true;
       }
       if (!Eligible(deskZdo)) { return false; }
-      tier = Mathf.Clamp(deskZdo.GetInt("RuneLectern.Tier", 1), 1, RuneLectern.MaxTier);
+      tier = Mathf.Clamp(deskZdo.GetInt(RuneLectern.TierKey, 1), 1, RuneLectern.MaxTier);
       if (targetId == deskId) { return true; }
       var focusChest = targetId == ZDOID.None ? null : manager.GetZDO(targetId);
       if (targetId != ZDOID.None && (focusChest == null ||

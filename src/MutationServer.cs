@@ -808,7 +808,7 @@ static class MutationServer { // Server owns every placement mutation.
     // Prepared is set before any ZDO write. From here a failure is handled as if the change may
     // already be in the world.
     op.Prepared = true;
-    if (op.Kind == 3) zdo.Set("RuneLectern.Tier", tier + 1);
+    if (op.Kind == 3) zdo.Set(RuneLectern.TierKey, tier + 1);
     else zdo.Set(ZDOVars.s_items, newBytes);
     if (journaled) zdo.Set(JournalRevision, journalEntries[op.Id].Revision);
     zdo.Set(IdentityKey, identity);

@@ -61,7 +61,7 @@ namespace RuneStorage
     }
 
     internal const int MaxTier = 4;
-    private const string TierKey = "RuneLectern.Tier";
+    internal const string TierKey = "RuneLectern.Tier";
     internal static readonly (string Prefab, int Amount)[][] UpgradeCosts =
     {
       new[] { ("Iron", 4), ("ShardBonemass_TW", 2) },
